@@ -82,6 +82,8 @@ namespace Example
             var peak = new float[4]; var rms = new float[4];
             int ch = Pad.stub_wave_levels(1, peak, rms, 4);
             if (ch > 0 && peak.Any(p => p > 0.001f)) line += " | audio " + string.Join(" ", peak.Take(ch).Select(p => p.ToString("0.00")));
+            ch = Pad.stub_wave_levels(0, peak, rms, 4);
+            if (ch > 0 && peak.Any(p => p > 0.001f)) line += " | pc " + string.Join(" ", peak.Take(ch).Select(p => p.ToString("0.00")));
             if (line == lastLine) return;
             lastLine = line;
             Out.WriteLine($"frame {Time.frameCount,5}: {line}");
@@ -134,9 +136,9 @@ namespace Example
         public static void Pad(string[] a) => Example.Pad.Connect(a[0]);
 
         // headset on|off: the 3.5 mm jack, sent in the next input reports.
-        public static void Headset(string[] a) { Example.Pad.Headset = a[0] == "on"; Example.Pad.Queue(); }
+        public static void Headset(string[] a) { Example.Pad.Headset = a[0] == "on"; Example.Pad.Queue(); Example.Pad.stub_wait_input(1000); }
 
         // input N: queue N input reports with the current sensor and button state.
-        public static void Input(string[] a) { for (int i = 0; i < int.Parse(a[0]); i++) Example.Pad.Queue(); }
+        public static void Input(string[] a) { for (int i = 0; i < int.Parse(a[0]); i++) Example.Pad.Queue(); Example.Pad.stub_wait_input(1000); }
     }
 }

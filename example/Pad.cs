@@ -10,6 +10,8 @@ namespace Example
         [DllImport("kernel32.dll")] public static extern void stub_connect(int mode);
         [DllImport("kernel32.dll")] public static extern void stub_queue_input(byte[] report, int len);
         [DllImport("kernel32.dll")] public static extern int stub_input_pending();
+        // Waits until the plug-in's reader has taken every queued report.
+        [DllImport("kernel32.dll")] public static extern int stub_wait_input(int ms);
         [DllImport("kernel32.dll")] public static extern int stub_report_count();
         [DllImport("kernel32.dll")] public static extern int stub_report(int back, byte[] buf, int cap);
         [DllImport("kernel32.dll")] public static extern int stub_crc_errors();
@@ -20,6 +22,7 @@ namespace Example
         public static bool Bluetooth;
         // What the pad's sensors and buttons report; each Queue sends one input report.
         public static float GyroX, GyroY, GyroZ;          // °/s: pitch, yaw, roll
+        public static (float x, float y, float z) Gravity = (0f, 1f, 0f);   // g along the pad's axes
         public static byte L2;
         public static bool Click, Headset;
         public static (bool down, float x, float y) Touch1, Touch2;
@@ -42,7 +45,9 @@ namespace Example
             Short(r, off + 15, GyroX / 0.061035156f);
             Short(r, off + 17, GyroY / 0.061035156f);
             Short(r, off + 19, GyroZ / 0.061035156f);
-            Short(r, off + 23, 8192f);                     // gravity along y
+            Short(r, off + 21, Gravity.x * 8192f);         // accelerometer: 8192 = 1 g
+            Short(r, off + 23, Gravity.y * 8192f);
+            Short(r, off + 25, Gravity.z * 8192f);
             stamp += 12000;                                // 4 ms in 1/3 µs
             BitConverter.GetBytes(stamp).CopyTo(r, off + 27);
             Finger(r, off + 32, Touch1);

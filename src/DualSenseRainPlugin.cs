@@ -253,19 +253,19 @@ namespace DualSenseRain
 
         private void Wire()
         {
-            haptics.OnTransient = (h, l, dur, pan) => { if (hd.HapticsOk) { hd.Hit(h, 70f, dur, 0.1f, pan); hd.Hit(l, 230f, dur * 0.5f, 0f, pan); } };
+            haptics.OnTransient = (h, l, dur, pan) => { if (hd.HapticsOk && haptics.Enabled.Value) { hd.Hit(h, 70f, dur, 0.1f, pan); hd.Hit(l, 230f, dur * 0.5f, 0f, pan); } };
             haptics.OnBeat = u => { lights.LastBeat = Time.unscaledTime; Cues?.Heartbeat(0.3f + 0.4f * u); };
             haptics.LandingCallback = k => lights.OnLanding(k);
             haptics.StepTexture = (surface, amp, pan, sprint, light) =>
             {
-                var clip = hd.HapticsOk ? gameAudio.Step(surface) : null;
+                var clip = hd.HapticsOk && haptics.Enabled.Value ? gameAudio.Step(surface) : null;
                 if (clip == null) return false;
                 hd.PlayHapticClip(clip, amp, pan);
                 return true;
             };
             haptics.MoveTick = (kind, spd, sprint) =>
             {
-                var loop = hd.HapticsOk ? gameAudio.Loop(bodyName) : null;
+                var loop = hd.HapticsOk && haptics.Enabled.Value ? gameAudio.Loop(bodyName) : null;
                 if (loop == null) return;
                 hd.SetLoop(loop, spd * (sprint ? 1f : 0.7f));
                 moveTicked = true;
@@ -283,6 +283,7 @@ namespace DualSenseRain
             touchpad.OnGesture = () => haptics.AddUi(0.1f, 0.3f, 0.05f);
             speaker.Sink = (buf, n, ch, rate) => { hd.PushGame(buf, n, ch, rate); hd.PushHaptic(buf, n, rate); };
             speaker.Fallback = hd.Speaker;
+            GameSpeaker.AnyEvent = (name, go) => { if (Verbose) Logger.LogInfo("Звук игры: " + name + (go ? " (" + go.name + ")" : "")); };
             GameSpeaker.RealSound = name =>
             {
                 if (!hd.Running) return false;
@@ -367,7 +368,7 @@ namespace DualSenseRain
                 haptics.Evaluate(body, user, out heavy, out light);
             }
             else haptics.EvaluateImpulses(user, out heavy, out light);
-            if (!haptics.Enabled.Value) heavy = light = 0;
+            if (!haptics.Enabled.Value) { heavy = light = 0; haptics.ContinuousHeavy = haptics.ContinuousLight = 0f; }
             if (hd.HapticsOk)
             {
                 hd.SetContinuous(haptics.ContinuousHeavy, haptics.ContinuousHeavy, haptics.ContinuousLight, haptics.ContinuousLight);
@@ -421,9 +422,10 @@ namespace DualSenseRain
             haptics.Step = profile.Step;
             lastState.Clear();
             kicks.Clear();
-            wasAlive = body && body.healthComponent && body.healthComponent.alive;
+            // Лишняя жизнь даёт новое тело: после смерти оно считается возрождением.
+            wasAlive = !hadDied && body && body.healthComponent && body.healthComponent.alive;
             wasSpawning = body && StateTracker.IsSpawning(body);
-            if (!body) { tracker.Clear(); hadDied = false; touchpad.CloseScoreboard(); }
+            if (!body) { tracker.Clear(); touchpad.CloseScoreboard(); }
             else if (Verbose) Logger.LogInfo("Тело: " + bodyName);
         }
 
@@ -523,10 +525,11 @@ namespace DualSenseRain
         private void OnGameOver(Run run, RunReport report)
         {
             lights.OnGameOver(report != null && report.gameEnding && report.gameEnding.isWin);
+            hadDied = false;
             touchpad.CloseScoreboard();
         }
 
-        private void OnRunDestroy(Run run) { haptics.Detach(); touchpad.CloseScoreboard(); }
+        private void OnRunDestroy(Run run) { haptics.Detach(); hadDied = false; touchpad.CloseScoreboard(); }
 
         private void OnSceneChanged(UnityEngine.SceneManagement.Scene from, UnityEngine.SceneManagement.Scene to) => touchpad.CloseScoreboard();
 
@@ -685,9 +688,9 @@ namespace DualSenseRain
             haptics.OnSkill(fx.Fire);
             if (slot == SkillSlot.Special) lights.OnSkillBig();
             var feel = Feel(skill.activationState.stateType);
-            bool suppressed = skill.stateMachine && skill.stateMachine.state != null
-                && StateTracker.Lookup(skill.stateMachine.state.GetType()) is StateFx sf && sf.SuppressSlotPulse && tracker.TryGetHold(slot, out _, out _);
-            if (!suppressed)
+            // Активирующее состояние уже вошло в машину: трекер должен его увидеть.
+            tracker.Update(body);
+            if (!tracker.PulseSuppressed(slot))
             {
                 if (feel != null && feel.PulseAmp >= 0) Kick(slot, feel.PulseStart, feel.PulseAmp, feel.PulseFreq, feel.PulseDur);
                 else Kick(slot, fx.PulseStart, fx.PulseAmp, fx.PulseFreq, fx.PulseDur);
@@ -723,8 +726,8 @@ namespace DualSenseRain
             var feel = m && m.state != null ? Feel(m.state.GetType()) : null;
             int kick = feel != null && feel.ShotKick >= 0 ? feel.ShotKick : sfx.ShotKick;
             Kick(slot, 0, kick, sfx.PulseFreq, sfx.PulseDur);
-            if (feel != null && feel.ShotKick == 0) return;
-            haptics.OnSkill(feel != null && feel.ShotHaptic.IsSet ? feel.ShotHaptic : sfx.ShotHaptic);
+            // Непрерывный огонь: удара нет, но отдача в корпус остаётся.
+            haptics.OnSkill(feel != null && feel.ShotKick >= 0 ? feel.ShotHaptic : sfx.ShotHaptic);
             GameSpeaker.OpenAbilityWindow(0.3f);
         }
 
@@ -735,9 +738,10 @@ namespace DualSenseRain
             if (st == null || !tracker.IsLocal(st.outer)) return;
             var slot = StateTracker.MachineSlot(st.outer);
             var feel = Feel(st.GetType());
-            int k = feel != null && feel.PulseAmp > 0 ? feel.PulseAmp : profile.MeleeSwing;
+            if (feel != null && feel.PulseAmp <= 0) feel = null;
+            int k = feel != null ? feel.PulseAmp : profile.MeleeSwing;
             if (k <= 0) return;
-            Kick(slot, feel != null ? feel.PulseStart : 0, k, feel != null ? feel.PulseFreq : 30, 0.08f);
+            Kick(slot, feel != null ? feel.PulseStart : 0, k, feel != null ? feel.PulseFreq : 30, feel != null ? feel.PulseDur : 0.08f);
             haptics.OnSkill(new HFx(0.05f * k, 0.04f * k, 0.08f));
             Cues?.Swing(k / 8f);
             GameSpeaker.OpenAbilityWindow(0.4f);

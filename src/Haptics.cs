@@ -260,7 +260,7 @@ namespace DualSenseRain
         {
             float scale = MenuHaptics.Value;
             if (scale <= 0f) return;
-            impulses.Add(new Impulse { heavy = heavy * scale, light = light * scale, start = Time.unscaledTime, duration = duration, ui = true });
+            impulses.Add(new Impulse { heavy = heavy * scale, light = light * scale, start = Time.unscaledTime, duration = duration, pan = 0.5f, ui = true });
         }
 
         // Импульс с задержкой: стартует через delay секунд.
@@ -273,7 +273,7 @@ namespace DualSenseRain
         {
             float scale = MenuHaptics.Value;
             if (scale <= 0f) return;
-            impulses.Add(new Impulse { heavy = heavy * scale, light = light * scale, start = Time.unscaledTime + delay, duration = duration, ui = true });
+            impulses.Add(new Impulse { heavy = heavy * scale, light = light * scale, start = Time.unscaledTime + delay, duration = duration, pan = 0.5f, ui = true });
         }
 
         // Только ui-толчки (щелчки меню) — без завязки на персонажа и без тяжёлых событий в игре.
@@ -426,7 +426,7 @@ namespace DualSenseRain
             // later and softer.
             pickupCooldown = 0.15f;
             Add(0f, 0.5f * ItemPickup.Value, 0.05f); // мягкий щелчок: хапнул — держи
-            impulses.Add(new Impulse { heavy = 0f, light = 0.35f * ItemPickup.Value, start = Time.unscaledTime + 0.09f, duration = 0.06f });
+            impulses.Add(new Impulse { heavy = 0f, light = 0.35f * ItemPickup.Value, start = Time.unscaledTime + 0.09f, duration = 0.06f, pan = 0.5f });
         }
 
         private struct Impulse { public float heavy, light, start, duration, pan; public bool fired, ui, noHd; }

@@ -456,6 +456,8 @@ namespace DualSenseRain
         public bool Start()
         {
             if (running) return true;
+            // A stream lost earlier still holds its device and buffers.
+            if (hWave != IntPtr.Zero) Dispose();
 
             int dev = FindDevice(EndpointId, out string name, out int chans);
             if (dev < 0)
@@ -802,7 +804,14 @@ namespace DualSenseRain
                         Marshal.Copy(scratch, 0, data[i], FramesPerBuffer * Channels);
                         hdr.dwFlags &= ~WHDR_DONE;
                         Marshal.StructureToPtr(hdr, headers[i], false);
-                        waveOutWrite(hWave, headers[i], (uint)hdrSize);
+                        // A refused buffer never comes back done: the device is gone (cable out),
+                        // so the stream stops and Start opens it again later.
+                        if (waveOutWrite(hWave, headers[i], (uint)hdrSize) != 0)
+                        {
+                            Log("HD-хаптика: звуковое устройство геймпада пропало — переподключусь позже.");
+                            running = false;
+                            break;
+                        }
                         wrote = true;
                     }
                 }

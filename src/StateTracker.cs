@@ -200,6 +200,15 @@ internal sealed class StateTracker
         fx = default; age = 0; return false;
     }
 
+    // A hold that suppresses its slot's ready pulse drives the slot.
+    public bool PulseSuppressed(SkillSlot slot)
+    {
+        foreach (var a in current)
+            if (a.Fx.SuppressSlotPulse && !a.Fx.ReloadLock && ((SlotOf(a) == slot && a.Fx.Hold.IsSet) || (a.Fx.Slot2 == slot && a.Fx.Hold2.IsSet)))
+                return true;
+        return false;
+    }
+
     // Body spawn: the Body machine sits in a spawn or drop-pod state, told by its class name.
     public static bool IsSpawning(CharacterBody body)
     {

@@ -1,6 +1,7 @@
-// Stand-in for the Unity engine: objects and components, MonoBehaviour's life cycle (Awake when
-// added, Update and coroutines on each Engine.Tick, OnDestroy), the engine clock, maths and colour
-// types, and the few rendering, physics, UI and TextMeshPro types the plug-in touches. No rendering.
+// Stand-in for the Unity engine: objects and components, MonoBehaviour's life cycle (Awake and
+// OnEnable when added, Update and coroutines on each Engine.Tick, OnDisable and OnDestroy), the
+// engine clock, maths and colour types, and the few rendering, physics, UI and TextMeshPro types
+// the plug-in touches. No rendering.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -78,7 +79,7 @@ namespace UnityEngine
         {
             var c = (Component)Activator.CreateInstance(t, true);
             Attach(c);
-            if (c is MonoBehaviour b) { Engine.behaviours.Add(b); b.Call("Awake"); }
+            if (c is MonoBehaviour b) { Engine.behaviours.Add(b); b.Call("Awake"); b.Call("OnEnable"); }
             return c;
         }
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -94,7 +95,7 @@ namespace UnityEngine
         {
             components.Remove(c);
             c.destroyed = true;
-            if (c is MonoBehaviour b) { b.Call("OnDestroy"); Engine.behaviours.Remove(b); }
+            if (c is MonoBehaviour b) { b.Call("OnDisable"); b.Call("OnDestroy"); Engine.behaviours.Remove(b); }
         }
         internal void DestroyAll()
         {
@@ -344,8 +345,8 @@ namespace UnityEngine
     public class Collider : Component
     {
         public Vector3 min, max;
-        void Awake() => Physics.colliders.Add(this);
-        void OnDestroy() => Physics.colliders.Remove(this);
+        // A collider is no MonoBehaviour: it registers when made; the ray tests skip destroyed ones.
+        public Collider() => Physics.colliders.Add(this);
     }
 
     public static class Physics
@@ -357,6 +358,7 @@ namespace UnityEngine
         {
             hit = default;
             float best = maxDistance;
+            colliders.RemoveAll(c => !c);
             foreach (var c in colliders)
             {
                 if (!c || direction.y >= 0f || origin.x < c.min.x || origin.x > c.max.x || origin.z < c.min.z || origin.z > c.max.z) continue;

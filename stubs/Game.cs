@@ -187,6 +187,9 @@ namespace RoR2
             state = newState;
         }
 
+        // The game's FixedUpdate: the running state ages.
+        void Update() { if (state != null) state.fixedAge += Time.deltaTime; }
+
         public static EntityStateMachine FindByCustomName(GameObject go, string name)
         {
             foreach (var m in go.GetComponents<EntityStateMachine>()) if (m.customName == name) return m;
@@ -366,8 +369,9 @@ namespace RoR2.UI
         public void OnSelect(UnityEngine.EventSystems.BaseEventData eventData) { }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnPointerEnter(UnityEngine.EventSystems.BaseEventData eventData) { }
+        public Action onClick;
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void InvokeClick() { }
+        public void InvokeClick() => onClick?.Invoke();
     }
 
     public class HGButton : MPButton
@@ -382,6 +386,19 @@ namespace RoR2.UI
         void OnEnable() { }
         [MethodImpl(MethodImplOptions.NoInlining)]
         void OnDisable() { }
+    }
+
+    // The game's HUD: its scoreboard shows while the local player's "info" button reads held.
+    public class HUD : MonoBehaviour
+    {
+        public LocalUser localUser;
+        public ScoreboardController scoreboard;
+        void Update()
+        {
+            bool info = localUser?.inputPlayer != null && localUser.inputPlayer.GetButton("info");
+            if (info && !scoreboard) scoreboard = gameObject.AddComponent<ScoreboardController>();
+            else if (!info && scoreboard) { Destroy(scoreboard); scoreboard = null; }
+        }
     }
 
     public class CharacterSelectController : MonoBehaviour

@@ -12,8 +12,9 @@
  * handles fail with ERROR_DEVICE_NOT_CONNECTED (1167). Output reports written to it are recorded;
  * input reports queued by the caller are served in order to overlapped ReadFile, which stays
  * pending until one is queued. waveOut offers device 0 "Speakers (PC)" (2 channels, also
- * WAVE_MAPPER) and, over USB only, device 1 "Speakers (Wireless Controller)" (4 channels); a
- * written buffer is marked WHDR_DONE when its play time has passed.
+ * WAVE_MAPPER) and, over USB only, device 1 "Speakers (Wireless Controller)" (4 channels, whose
+ * writes fail with MMSYSERR_NODRIVER once the pad is off USB); a written buffer is marked
+ * WHDR_DONE when its play time has passed.
  *
  * Control functions (C# reaches them with DllImport("kernel32.dll")):
  *   void stub_connect(int mode)       0 unplugged, 1 USB, 2 Bluetooth. Any change is a new
@@ -23,6 +24,8 @@
  *                                     queue one input report (with its id byte) for ReadFile;
  *                                     ignored while unplugged.
  *   int  stub_input_pending(void)     queued input reports not read yet.
+ *   int  stub_wait_input(int ms)      waits until every queued report was read and a reader is
+ *                                     waiting again (so it has handled them); 1, or 0 on timeout.
  *   int  stub_report_count(void)      output reports written since stub_reset.
  *   int  stub_report(int back, uint8_t *buf, int cap)
  *                                     copies the report written `back` reports ago (0 = last,
@@ -66,6 +69,7 @@ typedef struct { uintptr_t Internal, InternalHigh; uint32_t Offset, OffsetHigh; 
 static const GUID hid_guid = { 0x4D1E55B2, 0xF16F, 0x11CF, { 0x88, 0xCB, 0x00, 0x11, 0x11, 0x00, 0x00, 0x30 } };
 
 static pthread_mutex_t mu = PTHREAD_MUTEX_INITIALIZER;
+static pthread_cond_t read_cv;   /* signalled when a read starts waiting */
 
 static BOOL fail(int code) { errno = code; return 0; }
 
@@ -284,6 +288,7 @@ EXPORT BOOL ReadFile(intptr_t h, uint8_t *buf, uint32_t len, uint32_t *read, OVE
     }
     p->buf = buf; p->len = len; p->ov = ov;
     ov->Internal = PENDING;
+    pthread_cond_broadcast(&read_cv);
     pthread_mutex_unlock(&mu);
     return fail(ERROR_IO_PENDING);
 }
@@ -508,7 +513,7 @@ EXPORT uint32_t waveOutOpen(wave_t **out, uint32_t id, const WAVEFORMATEX *fmt, 
     if (!r) {
         *w = (wave_t){ .dev = dev, .ch = fmt->nChannels, .align = fmt->nBlockAlign, .rate = fmt->nSamplesPerSec, .open = 1 };
         *out = w;
-        if (!wave_started) { mono_cond(&wave_cv); pthread_create(&wave_thread, NULL, wave_loop, NULL); wave_started = 1; }
+        if (!wave_started) { pthread_create(&wave_thread, NULL, wave_loop, NULL); wave_started = 1; }
     }
     pthread_mutex_unlock(&mu);
     return r;
@@ -563,6 +568,12 @@ EXPORT BOOL AvRevertMmThreadCharacteristics(void *h) { return 1; }
 
 /* ───── control functions (see the top of the file) */
 
+__attribute__((constructor)) static void init(void)
+{
+    mono_cond(&read_cv);
+    mono_cond(&wave_cv);
+}
+
 EXPORT void stub_connect(int m)
 {
     pthread_mutex_lock(&mu);
@@ -597,6 +608,21 @@ EXPORT void stub_queue_input(const uint8_t *report, int len)
 }
 
 EXPORT int stub_input_pending(void) { return in_count; }
+
+EXPORT int stub_wait_input(int ms)
+{
+    struct timespec until;
+    abs_time(&until, now_s() + ms / 1000.0);
+    pthread_mutex_lock(&mu);
+    int ok = 0;
+    for (;;) {
+        if (in_count == 0)
+            for (int f = 0; f < MAXFD && !ok; f++) ok = fds[f].ov && fds[f].gen == gen;
+        if (ok || pthread_cond_timedwait(&read_cv, &mu, &until) == ETIMEDOUT) break;
+    }
+    pthread_mutex_unlock(&mu);
+    return ok;
+}
 EXPORT int stub_report_count(void) { return report_count; }
 EXPORT int stub_crc_errors(void) { return crc_errors; }
 EXPORT int stub_feature_reads(int id) { return id >= 0 && id < 256 ? features[id] : 0; }
