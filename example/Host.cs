@@ -31,6 +31,8 @@ namespace Example
             Dir ??= Path.Combine(Path.GetTempPath(), "dsr-host-" + Environment.ProcessId);
             Directory.CreateDirectory(Dir);
             Paths.ConfigPath = Path.Combine(Dir, "config");
+            // Each load starts from the defaults, as on a fresh install.
+            if (Directory.Exists(Paths.ConfigPath)) Directory.Delete(Paths.ConfigPath, true);
             Paths.PluginPath = Path.Combine(Dir, "plugins");
             Paths.CachePath = Path.Combine(Dir, "cache");
             Application.streamingAssetsPath = Path.Combine(Dir, "StreamingAssets");

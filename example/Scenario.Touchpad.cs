@@ -1,8 +1,9 @@
 // Scenario verbs for the touchpad: fingers, the touchpad click, swipes, a tap, a menu of buttons,
-// the Touchpad settings, the glyph table. Each touch is one frame of input reports, after one frame
-// of the pad as it was (a real pad reports all the time, so the plug-in has seen it). The game's HUD
-// shows its scoreboard while "info" reads held, and what the game's button queries read is printed
-// after each frame in which it changed (with the scoreboard, the pause screen and the selection).
+// the Touchpad settings, the glyph table. Each change is one frame of input reports, after one
+// frame of the pad as it was (a real pad reports all the time, so the plug-in has seen it); a swipe
+// or a tap starts a new touch. The game's HUD shows its scoreboard while "info" reads held, and
+// what the game's button queries read is printed after each frame in which it changed (with the
+// scoreboard, the pause screen and the selection).
 using System;
 using System.Linq;
 using BepInEx;

@@ -198,6 +198,7 @@ namespace DualSenseRain
         private int uiSelectFrame = -1, uiClickFrame = -1;
         private volatile bool hdStarting;
         private float nextHdTry;
+        private bool padWasConnected;
         private bool moveTicked;
         private string bodyName;
 
@@ -387,7 +388,9 @@ namespace DualSenseRain
             pad.LedsOn = lights.Leds.Value != PlayerLedMode.Off;
             pad.Update();
 
-            // HD-хаптика и динамик.
+            // HD-хаптика и динамик. Геймпад подключён заново — его звуковое устройство могло появиться: пробую сразу.
+            if (pad.Connected && !padWasConnected) nextHdTry = 0f;
+            padWasConnected = pad.Connected;
             if (hdOn.Value && !hd.Running && !hdStarting && Time.unscaledTime >= nextHdTry && pad.Connected)
             {
                 nextHdTry = Time.unscaledTime + 10f;

@@ -17,6 +17,11 @@ namespace UnityEngine
         public string name { get; set; } = "";
         public int GetInstanceID() => id;
         public static implicit operator bool(Object o) => o is not null && !o.destroyed;
+        // As in Unity: a destroyed object equals null.
+        public static bool operator ==(Object a, Object b) => !a || !b ? !a && !b : ReferenceEquals(a, b);
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public override bool Equals(object o) => base.Equals(o);
+        public override int GetHashCode() => base.GetHashCode();
         public static void Destroy(Object o)
         {
             if (o is GameObject g) g.DestroyAll();

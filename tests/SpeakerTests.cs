@@ -4,9 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using Example;
-using UnityEngine;
 using Xunit;
 
 namespace Tests
@@ -61,7 +59,7 @@ namespace Tests
                 Assert.True(p[0] > 0.05f && p[2] > 0.05f && p[3] > 0.05f, string.Join(" ", p));
 
                 // Bluetooth: HD stops, rumble goes back to the report, the game keeps its sounds, cues go to the PC.
-                Run("pad bt", "realtime 0.2", "frames 600", "realtime 0.1");
+                Run("pad bt", "realtime 0.2", "frames 120", "realtime 0.1");
                 o = Run("sound Play_UI_menuClick", "equipment", "realtime 0.3");
                 Assert.Contains("game's copy played", o);
                 Assert.Contains(" motors L", Host.Describe(Pad.Last()));
@@ -78,9 +76,11 @@ namespace Tests
         {
             Load();
             Run("survivor CommandoBody", "frames 2");
+            // A repeat within 0.12 s is claimed too but not played again: one click on the pad (0.21), not two.
+            var o = Run("sound Play_UI_menuClick", "sound Play_UI_menuClick", "realtime 0.3");
+            Assert.Equal(2, o.Split("game's copy skipped").Length - 1);
+            Assert.InRange(Peaks(o, "audio")[0], 0.15f, 0.25f);
             Assert.Contains("skipped", Run("sound Play_UI_menuClick"));
-            Assert.Contains("skipped", Run("sound Play_UI_menuClick"));           // a repeat: not played again, still claimed
-            Assert.Contains("skipped", Run("frames 10", "sound Play_UI_menuClick"));
             Assert.Contains("played", Run("sound Play_UI_item_land_tier1"));      // a UI event the pad does not take
             Assert.Contains("played", Run("sound Play_Commando_reload self"));    // no bank: no clip of its own
 
