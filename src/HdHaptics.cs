@@ -148,7 +148,7 @@ namespace DualSenseRain
         /// the 22 extension bytes named by cbSize.
         /// </summary>
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
-        private struct WAVEFORMATEXTENSIBLE
+        internal struct WAVEFORMATEXTENSIBLE
         {
             public ushort wFormatTag;
             public ushort nChannels;
