@@ -67,7 +67,6 @@ namespace UnityEngine
         public Transform transform { get; }
         public GameObject gameObject => this;
         public bool activeSelf => active;
-        public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
@@ -148,7 +147,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class Coroutine
@@ -183,8 +181,6 @@ namespace UnityEngine
             Step(c);
             return c;
         }
-
-        public void StopAllCoroutines() => coroutines.Clear();
 
         internal void RunCoroutines()
         {
@@ -332,7 +328,6 @@ namespace UnityEngine
         public bool HasProperty(string n) => props.ContainsKey(n);
         public float GetFloat(string n) => props.TryGetValue(n, out var v) && v is float f ? f : 0f;
         public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
-        public void SetFloat(string n, float v) => props[n] = v;
         public void SetTexture(string n, Texture t) => props[n] = t;
     }
 

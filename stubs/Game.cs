@@ -422,7 +422,6 @@ namespace EntityStates
     {
         public RoR2.EntityStateMachine outer;
         public float fixedAge { get; set; }
-        public virtual void OnEnter() { }
     }
 
     public struct SerializableEntityStateType
@@ -432,7 +431,7 @@ namespace EntityStates
         public EntityState Instantiate() => stateType != null ? (EntityState)Activator.CreateInstance(stateType) : null;
     }
 
-    public class BaseState : EntityState { public float attackSpeedStat = 1f; }
+    public class BaseState : EntityState { }
 }
 
 namespace EntityStates

@@ -34,7 +34,6 @@ namespace BepInEx
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        public void LogDebug(object data) => Log("Debug", data);
     }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
