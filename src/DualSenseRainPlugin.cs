@@ -461,8 +461,6 @@ namespace DualSenseRain
 
         private bool IsLocal(GameObject go) => body && go && go == body.gameObject;
 
-        private SkillSlot LastSlot => StateTracker.MachineSlot(EntityStateMachine.FindByCustomName(body.gameObject, "Weapon"));
-
         private void OnEnable()
         {
             GlobalEventManager.onClientDamageNotified += OnDamageNotified;
@@ -540,12 +538,10 @@ namespace DualSenseRain
         {
             var def = ItemCatalog.GetItemDef(index);
             if (def == null) return;
-            if (def.tier == CursedTierA || def.tier == CursedTierB) lights.OnCursed(def.tier, true);
+            if (def.tier == Lights.CursedTierAmber || def.tier == Lights.CursedTierViolet) lights.OnCursed(def.tier, true);
             else lights.FlashColor(TierColor(def.tier), 0.9f, 0.03f, 0.25f, 0.4f);
             Cues?.ItemPickup();
         }
-
-        private const ItemTier CursedTierA = (ItemTier)12, CursedTierB = (ItemTier)13;
 
         private static Color TierColor(ItemTier tier)
         {
@@ -590,7 +586,7 @@ namespace DualSenseRain
         {
             var def = PickupCatalog.GetPickupDef(index);
             if (def == null) return;
-            if (def.itemTier == CursedTierA || def.itemTier == CursedTierB) lights.OnCursed(def.itemTier, false);
+            if (def.itemTier == Lights.CursedTierAmber || def.itemTier == Lights.CursedTierViolet) lights.OnCursed(def.itemTier, false);
             else lights.OnDrop(def.baseColor);
             Cues?.ItemDrop((int)def.itemTier);
         }
@@ -723,9 +719,9 @@ namespace DualSenseRain
         public void OnLocalShot(GameObject owner)
         {
             if (!IsLocal(owner)) return;
-            var slot = LastSlot;
-            var sfx = profile[slot];
             var m = EntityStateMachine.FindByCustomName(body.gameObject, "Weapon");
+            var slot = StateTracker.MachineSlot(m);
+            var sfx = profile[slot];
             var feel = m && m.state != null ? Feel(m.state.GetType()) : null;
             int kick = feel != null && feel.ShotKick >= 0 ? feel.ShotKick : sfx.ShotKick;
             Kick(slot, 0, kick, sfx.PulseFreq, sfx.PulseDur);

@@ -36,8 +36,8 @@ namespace DualSenseRain
         private struct Flash { public Color Color; public float Start, Attack, Hold, Fade, Strength; public bool Rainbow, Blink; public Color Color2; }
         private readonly List<Flash> flashes = new List<Flash>();
 
-        private const ItemTier CursedTierViolet = (ItemTier)13;
-        private const ItemTier CursedTierAmber = (ItemTier)12;
+        internal const ItemTier CursedTierViolet = (ItemTier)13;
+        internal const ItemTier CursedTierAmber = (ItemTier)12;
 
         public Lights(ConfigFile c)
         {
