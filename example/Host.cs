@@ -63,7 +63,6 @@ namespace Example
             var es = new GameObject("MPEventSystem").AddComponent<MPEventSystem>();
             UnityEngine.EventSystems.EventSystem.current = es;
             User = new LocalUser { inputPlayer = new Rewired.Player(), eventSystem = es };
-            es.player = User.inputPlayer;
             LocalUserManager.localUsers.Add(User);
         }
 

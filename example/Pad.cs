@@ -9,7 +9,6 @@ namespace Example
     {
         [DllImport("kernel32.dll")] public static extern void stub_connect(int mode);
         [DllImport("kernel32.dll")] public static extern void stub_queue_input(byte[] report, int len);
-        [DllImport("kernel32.dll")] public static extern int stub_input_pending();
         // Waits until the plug-in's reader has taken every queued report.
         [DllImport("kernel32.dll")] public static extern int stub_wait_input(int ms);
         [DllImport("kernel32.dll")] public static extern int stub_report_count();

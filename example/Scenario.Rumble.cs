@@ -34,6 +34,9 @@ namespace Example
             Host.Body.modelLocator.modelTransform.GetComponent<FootstepHandler>().Footstep("FootL", null);
         }
 
+        // run SPEED: the body moves on the ground at SPEED (m/s).
+        public static void Run(string[] a) => Host.Body.characterMotor.velocity = new Vector3(0f, 0f, F(a[0]));
+
         // land SPEED: the body hits the ground falling at SPEED.
         public static void Land(string[] a)
             => Host.Body.characterMotor.HitGround(new CharacterMotor.HitGroundInfo { velocity = new Vector3(0f, -F(a[0]), 0f) });

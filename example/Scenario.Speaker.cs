@@ -100,6 +100,9 @@ namespace Example
         // it finds them.
         public static void Banks(string[] a) { Host.MakeBanks(); Host.Load(); }
 
+        // speaker KEY VALUE: one of the plug-in's Speaker settings.
+        public static void Speaker(string[] a) => Host.Option("Speaker", a[0], a[1]);
+
         // realtime S: S seconds of frames at 60 Hz in real time, for the audio threads.
         public static void Realtime(string[] a)
         {

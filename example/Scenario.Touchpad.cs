@@ -3,7 +3,7 @@
 // frame of the pad as it was (a real pad reports all the time, so the plug-in has seen it); a swipe
 // or a tap starts a new touch. The game's HUD shows its scoreboard while "info" reads held, and
 // what the game's button queries read is printed after each frame in which it changed (with the
-// scoreboard, the pause screen and the selection).
+// scoreboard, the pause screen and the selection). And the game's character select screen.
 using System;
 using System.Linq;
 using BepInEx;
@@ -120,5 +120,34 @@ namespace Example
         // glyph DEVICE ELEMENT: the game's glyph for that controller's element.
         public static void Glyph(string[] a)
             => Host.Out.WriteLine("  " + (Glyphs.Lookup(string.Join(" ", a.SkipLast(1)), int.Parse(a[^1])) ?? "none"));
+
+        // charselect: the game opens its character select screen, built as the game builds it: UI
+        // objects under the controller's, a prompt whose text names the PS5 sprite asset with a
+        // sub-mesh left over from an Xbox sprite asset, and a gamepad hint showing "PreviousGlyph".
+        // After the frames of the plug-in's three relayout passes, whether the Xbox sub-mesh is
+        // gone and the glyph is on again.
+        public static void CharSelect(string[] a)
+        {
+            var screen = new GameObject("CharacterSelectUI", typeof(RectTransform));
+            var prompt = new GameObject("Prompt", typeof(RectTransform));
+            prompt.transform.SetParent(screen.transform);
+            var text = prompt.AddComponent<TMPro.TextMeshProUGUI>();
+            text.text = "<sprite=\"tmpsprPS5GlyphsUnified\" name=\"texPS5GlyphsUnified_Cross\"> Ready";
+            var sub = new GameObject("TMP SubMeshUI [tmpsprXboxOneGlyphs]", typeof(RectTransform));
+            sub.transform.SetParent(prompt.transform);
+            var mesh = sub.AddComponent<TMPro.TMP_SubMeshUI>();
+            mesh.spriteAsset = new TMPro.TMP_SpriteAsset { name = "tmpsprXboxOneGlyphs" };
+            mesh.textComponent = text;
+            var hint = new GameObject("TabLeft", typeof(RectTransform));
+            hint.transform.SetParent(screen.transform);
+            var glyph = new GameObject("PreviousGlyph", typeof(RectTransform));
+            glyph.transform.SetParent(hint.transform);
+            var input = hint.AddComponent<HGGamepadInputEvent>();
+            input.actionName = "UITabLeft";
+            input.enabledObjectsIfActive = new[] { glyph };
+            screen.AddComponent<CharacterSelectController>();     // its OnEnable: the plug-in starts the relayout
+            Host.Frames(70);
+            Host.Out.WriteLine($"  character select: Xbox sub-mesh {(mesh ? "still there" : "gone")}, PreviousGlyph {(glyph.activeSelf ? "on" : "off")}");
+        }
     }
 }

@@ -1,6 +1,5 @@
 // Scenario verbs for the triggers and the skill feel: shots, attack speed, pause, melee swings,
 // the CHEF catch, the Railgunner boost and the other mod's reload controller.
-using System.Runtime.CompilerServices;
 using EntityStates;
 using RoR2;
 using UnityEngine;
@@ -38,10 +37,11 @@ namespace Example
             c.RemoveLocalProjectileReference();
         }
 
-        // boost: the Railgunner's reload enters the Weapon machine and attempts its boost.
+        // boost good|bad: the Railgunner's reload enters the Weapon machine and attempts its boost,
+        // which lands or fails.
         public static void Boost(string[] a)
         {
-            var st = new EntityStates.Railgunner.Reload.Reloading();
+            var st = new EntityStates.Railgunner.Reload.Reloading { boostLands = a[0] == "good" };
             Host.Machines["Weapon"].SetState(st);
             st.AttemptBoost();
         }
@@ -54,22 +54,5 @@ namespace Example
             else if (a[0] == "fail") c.ReloadBR(0f, true);
             else { c.quality = a[0] == "perfect" ? 2 : a[0] == "good" ? 1 : 0; c.Reload(0f); }
         }
-    }
-}
-
-namespace SniperClassic
-{
-    // The other mod's reload controller, as the plug-in finds it by name.
-    public class ReloadController : MonoBehaviour
-    {
-        public int quality;
-        public bool failedReload;
-        public int GetReloadQuality() => quality;
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Reload(float lingerTimer) { }
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ReloadBR(float lingerTimer, bool forceFail) { }
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void EnableReloadBar(float reloadTime) { }
     }
 }

@@ -82,7 +82,7 @@ namespace Example
         // survivor NAME: a new local body (CommandoBody, HuntressBody, ...).
         public static void Survivor(string[] a) => Host.MakeBody(a[0]);
 
-        // skill SLOT STATE [stock N] [cooldown S]: the skill's activation state and stock.
+        // skill SLOT STATE [stock N]: the skill's activation state and stock (with none it cools down).
         public static void Skill(string[] a)
         {
             var s = Host.Skills[a[0]];
@@ -90,7 +90,6 @@ namespace Example
             for (int i = 2; i + 1 < a.Length; i += 2)
             {
                 if (a[i] == "stock") s.stock = int.Parse(a[i + 1]);
-                if (a[i] == "cooldown") s.cooldownRemaining = F(a[i + 1]);
             }
         }
 
@@ -107,12 +106,25 @@ namespace Example
             Host.User.cachedBody = Host.Body = null;
         }
 
-        // stage NAME [order]: a stage starts.
+        // stage NAME [order]: the game loads the stage's scene (the active scene changes), then the
+        // stage starts.
+        static UnityEngine.SceneManagement.Scene scene;
         public static void Stage(string[] a)
         {
+            var next = new UnityEngine.SceneManagement.Scene { name = a[0] };
+            UnityEngine.SceneManagement.SceneManager.Change(scene, next);
+            scene = next;
             var st = new GameObject("Stage").AddComponent<RoR2.Stage>();
             st.sceneDef = new SceneDef { baseSceneName = a[0], stageOrder = a.Length > 1 ? int.Parse(a[1]) : 0 };
             RoR2.Stage.Begin(st);
+        }
+
+        // exit NAME [order]: the stage's exit (its portal) begins, towards the stage of that name.
+        public static void Exit(string[] a)
+        {
+            var exit = new GameObject("SceneExit").AddComponent<SceneExitController>();
+            exit.destinationScene = new SceneDef { baseSceneName = a[0], stageOrder = a.Length > 1 ? int.Parse(a[1]) : 0 };
+            exit.Begin();
         }
     }
 }

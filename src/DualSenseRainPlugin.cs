@@ -201,6 +201,8 @@ namespace DualSenseRain
         private bool padWasConnected;
         private bool moveTicked;
         private string bodyName;
+        // Ближний удар, чей взмах начался: его попадания бьют в курок, пока он идёт.
+        private EntityState meleeSwing;
 
         // Синтезатор звуков мода: динамик геймпада, а без HD — колонки ПК.
         private ToneSynth Cues => hd != null && hd.Running ? hd.Speaker : pc != null && pc.Running ? pc.Synth : null;
@@ -294,7 +296,7 @@ namespace DualSenseRain
             };
             GameSpeaker.LocalSound = (name, id) =>
             {
-                var clip = hd.Running ? gameAudio.Reload(name, id) : null;
+                var clip = hd.Running && speakerSounds.Value ? gameAudio.Reload(name, id) : null;
                 if (clip == null) return false;
                 hd.PlayClip(clip, 1f, "reload");
                 return true;
@@ -358,7 +360,7 @@ namespace DualSenseRain
             // Вибрация: с телом — полная, в меню — только щелчки интерфейса.
             byte heavy = 0, light = 0;
             moveTicked = false;
-            haptics.HdTextures = hd.HapticsOk;
+            haptics.HdTextures = hd.HapticsOk && gameAudio.Loop(bodyName) != null;
             if (body)
             {
                 tracker.HoldRumble(out float hh, out float hl);
@@ -432,14 +434,14 @@ namespace DualSenseRain
             else if (Verbose) Logger.LogInfo("Тело: " + bodyName);
         }
 
-        // Блок курка по правилу кадра: перезарядка → удар → удержание → готов → перезарядка навыка.
+        // Блок курка по правилу кадра: удар → перезарядка → удержание → готов → перезарядка навыка.
         private byte[] Trigger(SkillSlot slot)
         {
             float scale = triggerScale.Value;
             var skill = body.skillLocator ? body.skillLocator.GetSkill(slot) : null;
+            if (kicks.TryGetValue(slot, out var k) && Time.unscaledTime < k.until) return k.block;
             if (tracker.IsReloading(slot, out bool always) && (always || !skill || skill.stock <= 0))
                 return TriggerEffects.Resistance(0, 8);
-            if (kicks.TryGetValue(slot, out var k) && Time.unscaledTime < k.until) return k.block;
             if (tracker.TryGetHold(slot, out TFx hold, out float age)) return hold.Build(age, scale);
             if (!skill) return TriggerEffects.Off();
             if (skill.stock > 0)
@@ -484,6 +486,8 @@ namespace DualSenseRain
         private void OnDestroy()
         {
             OnDisable();
+            if (body && body.inventory) body.inventory.onItemAddedClient -= OnItemAdded;
+            haptics?.Detach();
             try { harmony?.UnpatchAll(harmony.Id); } catch { }
             lights?.Dispose();
             pad?.Dispose();
@@ -507,7 +511,20 @@ namespace DualSenseRain
                 float side = Vector3.Dot(to.normalized, Vector3.Cross(Vector3.up, body.transform.forward));
                 haptics.OnDamageTaken(fraction, Mathf.Clamp01(0.5f + 0.5f * side));
             }
-            else if (msg.attacker == body.gameObject) haptics.OnDamageDealt(msg.crit, false, profile.HitScale);
+            else if (msg.attacker == body.gameObject)
+            {
+                haptics.OnDamageDealt(msg.crit, false, profile.HitScale);
+                OnMeleeHit();
+            }
+        }
+
+        // Попадание во время взмаха: удар в курок его слота, сила — из навыка, иначе из профиля.
+        private void OnMeleeHit()
+        {
+            var st = meleeSwing;
+            if (st == null || !st.outer || st.outer.state != st) return;
+            var feel = Feel(st.GetType());
+            Kick(StateTracker.MachineSlot(st.outer), 0, feel != null && feel.MeleeHit > 0 ? feel.MeleeHit : profile.MeleeHit, 30, 0.08f);
         }
 
         private void OnCharacterDeath(DamageReport report)
@@ -735,6 +752,7 @@ namespace DualSenseRain
         public void OnMeleeSwing(EntityState st)
         {
             if (st == null || !tracker.IsLocal(st.outer)) return;
+            meleeSwing = st;
             var slot = StateTracker.MachineSlot(st.outer);
             var feel = Feel(st.GetType());
             if (feel != null && feel.PulseAmp <= 0) feel = null;

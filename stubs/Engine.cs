@@ -48,14 +48,13 @@ namespace UnityEngine
     {
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static int frameCount { get; private set; }
         public static float timeScale = 1f;
         internal static void Advance(float dt)
         {
             unscaledDeltaTime = dt; unscaledTime += dt;
-            deltaTime = dt * timeScale; time += deltaTime;
+            deltaTime = dt * timeScale;
             frameCount++;
         }
     }
@@ -68,13 +67,15 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => active;
 
-        public GameObject() : this("New Game Object") { }
+        // As in Unity, an object made with typeof(RectTransform) (a UI object) has a RectTransform
+        // for its Transform.
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
-            transform = new Transform();
+            bool ui = Array.IndexOf(components, typeof(RectTransform)) >= 0;
+            transform = ui ? new RectTransform() : new Transform();
             Attach(transform);
-            foreach (var t in components) AddComponent(t);
+            foreach (var t in components) if (t != typeof(RectTransform)) AddComponent(t);
         }
 
         void Attach(Component c) { c.gameObject = this; c.name = name; components.Add(c); }
@@ -89,7 +90,6 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public T GetComponent<T>() => (T)(object)components.Find(c => c is T);
-        public Component GetComponent(Type t) => components.Find(t.IsInstanceOfType);
         public T[] GetComponents<T>() => components.FindAll(c => c is T).ConvertAll(c => (T)(object)c).ToArray();
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
         public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>();
@@ -233,8 +233,6 @@ namespace UnityEngine
         public float sqrMagnitude => x * x + y * y;
         public static Vector2 zero => new Vector2(0, 0);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator *(Vector2 a, float k) => new Vector2(a.x * k, a.y * k);
         public override string ToString() => $"({x:0.00}, {y:0.00})";
     }
 
@@ -252,7 +250,6 @@ namespace UnityEngine
         public static Vector3 right => new Vector3(1, 0, 0);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float k) => new Vector3(a.x * k, a.y * k, a.z * k);
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
@@ -292,7 +289,6 @@ namespace UnityEngine
     public struct Color32
     {
         public byte r, g, b, a;
-        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     }
 
     public static class Mathf
@@ -303,7 +299,6 @@ namespace UnityEngine
         public static float Sin(float v) => (float)Math.Sin(v);
         public static float Cos(float v) => (float)Math.Cos(v);
         public static float Exp(float v) => (float)Math.Exp(v);
-        public static float Sqrt(float v) => (float)Math.Sqrt(v);
         public static float Sign(float v) => v >= 0f ? 1f : -1f;
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
@@ -365,7 +360,7 @@ namespace UnityEngine
                 float d = origin.y - c.max.y;
                 if (d < 0f || d > best) continue;
                 best = d;
-                hit = new RaycastHit { collider = c, point = new Vector3(origin.x, c.max.y, origin.z), normal = Vector3.up, distance = d, triangleIndex = -1 };
+                hit = new RaycastHit { collider = c, point = new Vector3(origin.x, c.max.y, origin.z), normal = Vector3.up, triangleIndex = -1 };
             }
             return hit.collider != null;
         }
@@ -392,7 +387,6 @@ namespace UnityEngine
         public Collider collider { get; set; }
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
-        public float distance { get; set; }
         public int triangleIndex { get; set; }
         public Vector3 barycentricCoordinate { get; set; }
     }

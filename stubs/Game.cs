@@ -155,8 +155,7 @@ namespace RoR2
     public class GenericSkill : MonoBehaviour
     {
         public EntityStateMachine stateMachine;
-        public int stock = 1, maxStock = 1;
-        public float cooldownRemaining;
+        public int stock = 1;
         public EntityStates.SerializableEntityStateType activationState;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnExecute() { stock--; if (stateMachine) stateMachine.SetState(activationState.Instantiate()); }
@@ -304,7 +303,6 @@ namespace RoR2
         }
         private static readonly Dictionary<GlyphKey, string> glyphMap = new Dictionary<GlyphKey, string>();
         public static string Lookup(string device, int element) => glyphMap.TryGetValue(new GlyphKey(device, element), out var s) ? s : null;
-        public static void Set(string device, int element, string glyph) => glyphMap[new GlyphKey(device, element)] = glyph;
     }
 }
 
@@ -313,7 +311,7 @@ namespace RoR2.Skills { public class SkillDef { } }
 namespace RoR2.Projectile
 {
     public class ProjectileController : MonoBehaviour { public GameObject owner; }
-    public struct FireProjectileInfo { public GameObject owner; public GameObject projectilePrefab; public Vector3 position; }
+    public struct FireProjectileInfo { public GameObject owner; }
     public class ProjectileManager
     {
         public static ProjectileManager instance = new ProjectileManager();
@@ -349,7 +347,7 @@ namespace RoR2.CameraModes
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void CollectLookInputInternal(object instanceData, ref CameraModeContext context, out CollectLookInputResult output)
-        { output = default; output.lookInput = context.viewerInfo.localUser?.inputPlayer?.look ?? Vector2.zero; }
+        { output = default; }
     }
 }
 
@@ -360,7 +358,6 @@ namespace RoR2.UI
         public enum InputSource { Keyboard, Gamepad }
         public InputSource currentInputSource = InputSource.Gamepad;
         public bool isCursorVisible;
-        public Rewired.Player player;
     }
 
     public class MPButton : UnityEngine.UI.Selectable
@@ -450,8 +447,10 @@ namespace EntityStates.Railgunner.Reload
 {
     public class Reloading : BaseState
     {
+        // Whether the boost lands: the host sets it.
+        public bool boostLands;
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool AttemptBoost() => true;
+        public bool AttemptBoost() => boostLands;
     }
 }
 
@@ -462,15 +461,16 @@ namespace Rewired
         // What the pad's buttons read as this frame; the host sets it.
         public readonly HashSet<int> held = new HashSet<int>();
         public readonly HashSet<int> down = new HashSet<int>();
-        public Vector2 look;
+        // A name reads the same sets through its action id; only "info" (19) is known here.
+        static readonly Dictionary<string, int> actionIds = new Dictionary<string, int> { ["info"] = 19 };
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool GetButton(int actionId) => held.Contains(actionId);
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool GetButtonDown(int actionId) => down.Contains(actionId);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool GetButton(string actionName) => false;
+        public bool GetButton(string actionName) => actionIds.TryGetValue(actionName, out var id) && held.Contains(id);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool GetButtonDown(string actionName) => false;
+        public bool GetButtonDown(string actionName) => actionIds.TryGetValue(actionName, out var id) && down.Contains(id);
     }
 }

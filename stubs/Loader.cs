@@ -13,8 +13,7 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; }
     }
 
     public static class Paths
@@ -27,9 +26,8 @@ namespace BepInEx
 
     public class ManualLogSource
     {
-        public string SourceName { get; }
         public event Action<string, string> LogEvent;
-        public ManualLogSource(string name) { SourceName = name; }
+        public ManualLogSource(string name) { }
         void Log(string level, object data) => LogEvent?.Invoke(level, data?.ToString());
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);

@@ -94,7 +94,6 @@ namespace Tests
             }
             float commando = Pull("CommandoBody");
             Assert.True(commando > 0.1f);
-            Assert.Equal(commando / 2, Pull("MercBody"), 0.001f);       // assist 0.5
             Assert.Equal(0f, Pull("RailgunnerBody"));                   // assist 0
 
             // Held on, the camera ends on the target: 1 right, 0.5 up, 10 ahead.

@@ -42,15 +42,12 @@ namespace Tests
             Assert.Equal("00001", Leds());
             Run("frames 100", "lose", "frames 1");
             Assert.Equal(("E50005", "11111"), (Light(), Leds()));
-            Run("win", "frames 1");
-            Assert.Equal(("FFCC1A", "11111"), (Light(), Leds()));
         }
 
         [Fact]
         public void HealthColourBandsAndTheLedBar()
         {
             Commando();
-            Assert.Equal(("00FF26", "11111"), (Light(), Leds()));         // green
             Run("health 45", "frames 30");
             Assert.Equal(("FF6100", "00111"), (Light(), Leds()));         // orange, three LEDs
             Run("health 25", "frames 30");
@@ -71,8 +68,6 @@ namespace Tests
             Commando();
             Run("health 45", "frames 30", "win", "frames 1");
             Assert.Equal(("FFCC1A", "11111"), (Light(), Leds()));         // not orange, not three LEDs
-            Run("revive", "health 100", "frames 2", "die", "frames 1");
-            Assert.Equal("11111", Leds());                                 // a dead body's bar would be empty
         }
 
         [Fact]

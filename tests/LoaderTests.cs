@@ -1,5 +1,6 @@
-using System.IO;
+using System;
 using System.Linq;
+using System.Reflection;
 using Example;
 using RoR2;
 using Xunit;
@@ -17,7 +18,6 @@ namespace Tests
             Assert.Equal("DualSenseRain.Plugin", plugin.GetType().FullName);
             var sections = plugin.Config.Entries.Select(e => e.Section).ToHashSet();
             Assert.Superset(new[] { "Gyro", "Touchpad", "Haptics", "Lightbar" }.ToHashSet(), sections);
-            Assert.Contains("[Gyro]", File.ReadAllText(plugin.Config.ConfigFilePath));
 
             // The game's vibration is skipped through the patch while the plug-in replaces it.
             RoR2.GamepadVibration.GamepadVibrationController.applied = 0;
@@ -26,6 +26,22 @@ namespace Tests
             Host.Unload();
             new RoR2.GamepadVibration.GamepadVibrationController().ApplyVibration();
             Assert.Equal(1, RoR2.GamepadVibration.GamepadVibrationController.applied);
+        }
+
+        static int Hooks(object o, string e)
+            => (o.GetType().GetField(e, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o) as Delegate)?.GetInvocationList().Length ?? 0;
+
+        [Fact]
+        public void APluginStartedAgainLeavesNoHookOfTheOldOneOnTheBody()
+        {
+            Host.Load();
+            Host.Exec("survivor CommandoBody");
+            Host.Frames(1);
+            Host.Load();
+            Host.Frames(1);
+            Assert.Equal(1, Hooks(Host.Body.inventory, "onItemAddedClient"));
+            Assert.Equal(1, Hooks(Host.Body.characterMotor, "onHitGroundAuthority"));
+            Host.Unload();
         }
     }
 }

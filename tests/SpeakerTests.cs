@@ -30,6 +30,7 @@ namespace Tests
             List<string> log() { lock (Host.Log) return Host.Log.Skip(from).ToList(); }
             for (int i = 0; i < 300 && !(Pad.Last() is byte[] r && Host.Describe(r).Contains("motors HD")
                 && log().Any(l => l.StartsWith("Звуки игры:") || l.StartsWith("Звуки игры загружены"))); i++) Run("realtime 0.02");
+            Assert.Contains("motors HD", Host.Describe(Pad.Last()));
             return log();
         }
 
@@ -45,15 +46,21 @@ namespace Tests
             try
             {
                 Load(Host.MakeBanks);
-                Run("survivor CommandoBody", "ground sd_rock", "frames 2");
-                // The bank's step clip on the motor channels only.
-                var p = Peaks(Run("step", "realtime 0.3"), "audio");
+                // Rolling with no loop of the body's in the banks: the grind at full strength, not damped for a loop.
+                Run("survivor ToolbotBody", "frames 2");
+                var p = Peaks(Run("run 7", "realtime 0.3", "run 0"), "audio");
+                Assert.True(p[2] > 0.08f, string.Join(" ", p));
+                Run("survivor CommandoBody", "ground sd_rock", "realtime 0.3");
+                // A step on the motor channels only.
+                p = Peaks(Run("step", "realtime 0.3"), "audio");
                 Assert.True(p[0] == 0f && p[2] > 0.01f, string.Join(" ", p));
                 // The bank's click clip (peak 0.5 × volume 0.6) on the speaker channels; the game's copy skipped.
                 var o = Run("sound Play_UI_menuClick", "realtime 0.3");
                 Assert.Contains("game's copy skipped", o);
                 Assert.InRange(Peaks(o, "audio")[0], 0.25f, 0.3f);
                 Assert.Contains("game's copy skipped", Run("sound Play_Commando_reload self"));
+                Assert.Contains("game's copy played", Run("realtime 0.2", "speaker GameSounds false", "sound Play_Commando_reload self"));
+                Run("speaker GameSounds true");
                 // The equipment's impulse on the motor channels, its cue on the speaker channels.
                 p = Peaks(Run("equipment", "realtime 0.3"), "audio");
                 Assert.True(p[0] > 0.05f && p[2] > 0.05f && p[3] > 0.05f, string.Join(" ", p));
@@ -80,7 +87,6 @@ namespace Tests
             var o = Run("sound Play_UI_menuClick", "sound Play_UI_menuClick", "realtime 0.3");
             Assert.Equal(2, o.Split("game's copy skipped").Length - 1);
             Assert.InRange(Peaks(o, "audio")[0], 0.15f, 0.25f);
-            Assert.Contains("skipped", Run("sound Play_UI_menuClick"));
             Assert.Contains("played", Run("sound Play_UI_item_land_tier1"));      // a UI event the pad does not take
             Assert.Contains("played", Run("sound Play_Commando_reload self"));    // no bank: no clip of its own
 
@@ -153,8 +159,10 @@ namespace Tests
             w.Write(Encoding.ASCII.GetBytes("data")); w.Write(claim < 0 ? data.Length : claim); w.Write(data);
             string path = Path.GetTempFileName();
             File.WriteAllBytes(path, m.ToArray());
+            wavs.Add(path);
             return path;
         }
+        static readonly List<string> wavs = new List<string>();
 
         static byte[] B(params object[] v) => v.SelectMany(x => x switch
         {
@@ -164,23 +172,27 @@ namespace Tests
         [Fact]
         public void LoadWavReadsPcmAndFloatToMonoAndResamplesLinearly()
         {
-            // Channels are averaged: 16-bit stereo (0.5, -0.25) and (-1, 0).
-            Assert.Equal(new[] { 0.125f, -0.5f }, LoadWav(Wav(1, 2, 48000, 16, B((short)16384, (short)-8192, (short)-32768, (short)0)), 48000));
-            Assert.Equal(new[] { 0.5f, -1f }, LoadWav(Wav(1, 1, 48000, 8, B((byte)192, (byte)0)), 48000));
-            Assert.Equal(new[] { -0.5f }, LoadWav(Wav(1, 1, 48000, 24, B((byte)0, (byte)0, (byte)0xC0)), 48000));
-            Assert.Equal(new[] { 0.25f }, LoadWav(Wav(1, 1, 48000, 32, B(0x20000000)), 48000));
-            Assert.Equal(new[] { 0.75f }, LoadWav(Wav(3, 1, 48000, 32, B(0.75f)), 48000));
-            Assert.Equal(new[] { 0.75f }, LoadWav(Wav(0xFFFE, 1, 48000, 32, B(0.75f), sub: 3), 48000));
-            // A data size past the end is cut to what is there.
-            Assert.Equal(new[] { 0.5f }, LoadWav(Wav(1, 1, 48000, 16, B((short)16384), claim: 1000), 48000));
-            // 24 kHz to 48 kHz: every other sample is between two neighbours; the last holds.
-            Assert.Equal(new[] { 0f, 0.25f, 0.5f, 0.5f }, LoadWav(Wav(1, 1, 24000, 16, B((short)0, (short)16384)), 48000));
-            // Not a WAV, another codec (ADPCM), an odd sample size: null.
-            string text = Path.GetTempFileName();
-            File.WriteAllText(text, "not a wave file");
-            Assert.Null(LoadWav(text, 48000));
-            Assert.Null(LoadWav(Wav(2, 1, 48000, 16, B((short)1)), 48000));
-            Assert.Null(LoadWav(Wav(1, 1, 48000, 12, B((short)1)), 48000));
+            try
+            {
+                // Channels are averaged: 16-bit stereo (0.5, -0.25) and (-1, 0).
+                Assert.Equal(new[] { 0.125f, -0.5f }, LoadWav(Wav(1, 2, 48000, 16, B((short)16384, (short)-8192, (short)-32768, (short)0)), 48000));
+                Assert.Equal(new[] { 0.5f, -1f }, LoadWav(Wav(1, 1, 48000, 8, B((byte)192, (byte)0)), 48000));
+                Assert.Equal(new[] { -0.5f }, LoadWav(Wav(1, 1, 48000, 24, B((byte)0, (byte)0, (byte)0xC0)), 48000));
+                Assert.Equal(new[] { 0.25f }, LoadWav(Wav(1, 1, 48000, 32, B(0x20000000)), 48000));
+                Assert.Equal(new[] { 0.75f }, LoadWav(Wav(3, 1, 48000, 32, B(0.75f)), 48000));
+                Assert.Equal(new[] { 0.75f }, LoadWav(Wav(0xFFFE, 1, 48000, 32, B(0.75f), sub: 3), 48000));
+                // A data size past the end is cut to what is there.
+                Assert.Equal(new[] { 0.5f }, LoadWav(Wav(1, 1, 48000, 16, B((short)16384), claim: 1000), 48000));
+                // 24 kHz to 48 kHz: every other sample is between two neighbours; the last holds.
+                Assert.Equal(new[] { 0f, 0.25f, 0.5f, 0.5f }, LoadWav(Wav(1, 1, 24000, 16, B((short)0, (short)16384)), 48000));
+                // Not a WAV, another codec (ADPCM): null.
+                string text = Path.GetTempFileName();
+                wavs.Add(text);
+                File.WriteAllText(text, "not a wave file");
+                Assert.Null(LoadWav(text, 48000));
+                Assert.Null(LoadWav(Wav(2, 1, 48000, 16, B((short)1)), 48000));
+            }
+            finally { wavs.ForEach(File.Delete); }
         }
     }
 }

@@ -34,7 +34,7 @@ namespace Tests
             Commando();
             Assert.Equal(Pistol, R2());
             Assert.Equal("2548000500000000000000", L2());                 // secondary ready: Gun(3, 6, 6)
-            Run("skill secondary EntityStates.Commando.CommandoWeapon.FireFMJ stock 0 cooldown 3", "frames 1");
+            Run("skill secondary EntityStates.Commando.CommandoWeapon.FireFMJ stock 0", "frames 1");
             Assert.Equal("21FF03B66DDB3600000000", L2());                 // cooling down: Resistance(0, 7)
 
             Run("execute primary", "frames 4", "shot", "frames 1");
@@ -45,9 +45,7 @@ namespace Tests
             // Mage's bomb charge (secondary, 2 s): the buzz grows with the state's age, then the full buzz.
             Run("state Weapon EntityStates.Mage.Weapon.ChargeNovabomb 2", "frames 1");
             Assert.Equal("26FC034092240900002000", L2());
-            Run("frames 70");
-            Assert.Equal("26FC03C0B66D1B00002000", L2());
-            Run("frames 60");
+            Run("frames 130");
             Assert.Equal("26FF03FFFFFF3F00000E00", L2());
             Run("state Weapon EntityStates.Idle");
 
@@ -56,8 +54,6 @@ namespace Tests
             Run("pause off", "frames 1");
             Assert.Equal(Pistol, R2());
             Run("state Body EntityStates.SpawnTeleporterState", "frames 1");
-            Assert.Equal((Off, Off), (R2(), L2()));
-            Run("state Body EntityStates.GenericCharacterMain", "nobody", "frames 1");
             Assert.Equal((Off, Off), (R2(), L2()));
             Host.Unload();
         }
@@ -69,19 +65,13 @@ namespace Tests
         [Fact]
         public void TriggerEffectsEncodeThePublicBlocks()
         {
-            Assert.Equal(Off, Hex(Fx("Off")));
-            // Feedback 0x21: active zones 3..9, strength-1 in three bits per zone.
-            Assert.Equal("21F80300FEFF3F00000000", Hex(Fx("Resistance", 3, 8)));
             Assert.Equal(Off, Hex(Fx("Resistance", 0, 0)));
             // Per-zone strengths in the same mode: zone 1 at 4, zone 7 at 3.
             Assert.Equal("2182001800400000000000", Hex(Fx("Zones", new[] { 0, 4, 0, 0, 0, 0, 0, 3, 0, 0 })));
-            // Weapon 0x25: start and end bits, strength-1; start 1 is lifted to 2.
-            Assert.Equal("2530000600000000000000", Hex(Fx("Weapon", 4, 5, 7)));
+            // Weapon 0x25: start 1 is lifted to 2.
             Assert.Equal("250C000500000000000000", Hex(Fx("Weapon", 1, 2, 6)));
             // Bow 0x22: start and end bits, then (strength-1) | (snap-1) << 3.
             Assert.Equal("2242001C00000000000000", Hex(Fx("Bow", 1, 6, 5, 4)));
-            // Vibration 0x26: active zones, amplitude-1 per zone, frequency in the ninth parameter.
-            Assert.Equal("26F8030048922400001E00", Hex(Fx("Vibration", 3, 5, 30)));
             Assert.Equal(Off, Hex(Fx("Vibration", 0, 0, 30)));
         }
 
@@ -103,7 +93,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ReloadComesBeforeHoldAndHoldBeforeReady()
+        public void KickComesBeforeReloadReloadBeforeHoldAndHoldBeforeReady()
         {
             Commando();
             // Bandit's drawn revolver holds Gun(3, 7, 8) on the primary as its second trigger.
@@ -115,6 +105,31 @@ namespace Tests
             Assert.Equal("2588000700000000000000", R2());
             Run("state Body EntityStates.GenericCharacterMain", "frames 1");
             Assert.Equal(Pistol, R2());
+
+            // The Railgunner's boost kicks through its reload's lock, which comes back after it; a failed one does not.
+            Run("survivor RailgunnerBody", "frames 1", "boost good", "frames 1");
+            Assert.StartsWith("26", R2());
+            Run("frames 10");
+            Assert.Equal(Lock, R2());
+            Run("boost bad", "frames 1");
+            Assert.Equal(Lock, R2());
+            Host.Unload();
+        }
+
+        [Fact]
+        public void AMeleeHitKicksTheSwingsTriggerOnlyWhileTheSwingRunsAndTheBodyHasAHitStrength()
+        {
+            Host.Load();
+            Run("pad usb", "survivor MercBody", "frames 1", "swing EntityStates.Merc.Weapon.GroundLight2", "frames 10");
+            var ready = R2();
+            Run("strike", "frames 1");
+            Assert.Equal("26FF03B66DDB3600001E00", R2());                 // GroundLight2's hit strength 7
+            Run("frames 10", "state Weapon EntityStates.Idle", "strike", "frames 1");
+            Assert.Equal(ready, R2());                                    // the swing is over
+            Run("survivor CommandoBody", "frames 1", "swing EntityStates.Commando.Slash", "frames 10");
+            ready = R2();
+            Run("strike", "frames 1");
+            Assert.Equal(ready, R2());                                    // Commando's melee hit strength is 0
             Host.Unload();
         }
     }

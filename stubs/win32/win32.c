@@ -9,7 +9,8 @@
  * The pad: enumerated by SetupAPI as one HID interface (VID 054C, PID 0CE6) while connected.
  * CreateFileW on its path opens /dev/null, so .NET can close the handle; a table remembers which
  * descriptors are the pad and for which connection. Unplugging (or a new connection) makes the old
- * handles fail with ERROR_DEVICE_NOT_CONNECTED (1167). Output reports written to it are recorded;
+ * handles fail with ERROR_DEVICE_NOT_CONNECTED (1167). Output reports written to it are recorded
+ * if the pad accepts them (its report id and length, and over Bluetooth a right CRC), else dropped;
  * input reports queued by the caller are served in order to overlapped ReadFile, which stays
  * pending until one is queued. waveOut offers device 0 "Speakers (PC)" (2 channels, also
  * WAVE_MAPPER) and, over USB only, device 1 "Speakers (Wireless Controller)" (4 channels, whose
@@ -19,24 +20,22 @@
  * Control functions (C# reaches them with DllImport("kernel32.dll")):
  *   void stub_connect(int mode)       0 unplugged, 1 USB, 2 Bluetooth. Any change is a new
  *                                     connection: pending reads fail, queued input is dropped.
- *   int  stub_mode(void)              the current mode.
  *   void stub_queue_input(const uint8_t *report, int len)
  *                                     queue one input report (with its id byte) for ReadFile;
  *                                     ignored while unplugged.
- *   int  stub_input_pending(void)     queued input reports not read yet.
  *   int  stub_wait_input(int ms)      waits until every queued report was read and a reader is
  *                                     waiting again (so it has handled them); 1, or 0 on timeout.
- *   int  stub_report_count(void)      output reports written since stub_reset.
+ *   int  stub_report_count(void)      output reports accepted since stub_reset.
  *   int  stub_report(int back, uint8_t *buf, int cap)
  *                                     copies the report written `back` reports ago (0 = last,
  *                                     the last 64 are kept) into buf; returns its length, or -1.
- *   int  stub_crc_errors(void)        Bluetooth reports 0x31 whose CRC-32 did not check.
+ *   int  stub_crc_errors(void)        Bluetooth reports 0x31 dropped because their CRC-32 did not
+ *                                     check.
  *   int  stub_feature_reads(int id)   HidD_GetFeature calls for report id since the connection.
  *   int  stub_wave_levels(int dev, float *peak, float *rms, int cap)
  *                                     levels per channel (0..1) of what device dev (0 default,
  *                                     1 pad) played since the last call; returns the channel
  *                                     count of its last stream (0 if nothing played), resets.
- *   long long stub_wave_frames(int dev)  frames played by device dev since stub_reset.
  *   void stub_reset(void)             unplug, forget reports, features, input and levels.
  */
 #define _GNU_SOURCE
@@ -254,14 +253,18 @@ EXPORT BOOL WriteFile(intptr_t h, const uint8_t *buf, uint32_t len, uint32_t *wr
     struct pad_fd *p = pad(h, &err);
     if (p && !(p->access & GENERIC_WRITE)) { p = NULL; err = ERROR_ACCESS_DENIED; }
     if (!p) { pthread_mutex_unlock(&mu); return fail(err); }
-    int slot = report_count++ % KEEP, n = len < MAXREP ? len : MAXREP;
-    reports[slot].len = len;
-    memcpy(reports[slot].b, buf, n);
-    if (len >= 78 && buf[0] == 0x31) {
-        /* the pad drops Bluetooth reports whose CRC (seed 0xA2) is wrong */
+    /* the pad takes its output report only (0x02 of 48 bytes over USB, 0x31 of 78 over
+     * Bluetooth) and drops Bluetooth reports whose CRC (seed 0xA2) is wrong */
+    int ok = len == (uint32_t)out_len() && buf[0] == (mode == 2 ? 0x31 : 0x02);
+    if (ok && mode == 2) {
         uint8_t seed = 0xA2;
         uint32_t crc = crc32(crc32(0, &seed, 1), buf, 74);
-        if (memcmp(&crc, buf + 74, 4) != 0) crc_errors++;
+        if (memcmp(&crc, buf + 74, 4) != 0) { crc_errors++; ok = 0; }
+    }
+    if (ok) {
+        int slot = report_count++ % KEEP;
+        reports[slot].len = len;
+        memcpy(reports[slot].b, buf, len);
     }
     if (written) *written = len;
     if (ov) complete(ov, 0, len);
@@ -438,7 +441,7 @@ typedef struct { uint16_t wMid, wPid; uint32_t vDriverVersion; uint16_t szPname[
 #define WQ 64
 typedef struct wave { int dev, ch, align, rate, head, count, open; double end; WAVEHDR *q[WQ]; double due[WQ]; } wave_t;
 static wave_t waves[8];
-static struct { int ch; float peak[8]; double sum[8]; long long n, frames; } levels[2];
+static struct { int ch; float peak[8]; double sum[8]; long long n; } levels[2];
 static pthread_cond_t wave_cv;
 static pthread_t wave_thread;
 static int wave_started;
@@ -460,7 +463,7 @@ static void finish(wave_t *w)
             if (v > levels[w->dev].peak[c]) levels[w->dev].peak[c] = v;
             levels[w->dev].sum[c] += v * v;
         }
-    levels[w->dev].n += frames; levels[w->dev].frames += frames;
+    levels[w->dev].n += frames;
     hd->dwFlags = (hd->dwFlags & ~WHDR_INQUEUE) | WHDR_DONE;
     w->head = (w->head + 1) % WQ; w->count--;
 }
@@ -586,8 +589,6 @@ EXPORT void stub_connect(int m)
     pthread_mutex_unlock(&mu);
 }
 
-EXPORT int stub_mode(void) { return mode; }
-
 EXPORT void stub_queue_input(const uint8_t *report, int len)
 {
     pthread_mutex_lock(&mu);
@@ -606,8 +607,6 @@ EXPORT void stub_queue_input(const uint8_t *report, int len)
     }
     pthread_mutex_unlock(&mu);
 }
-
-EXPORT int stub_input_pending(void) { return in_count; }
 
 EXPORT int stub_wait_input(int ms)
 {
@@ -657,8 +656,6 @@ EXPORT int stub_wave_levels(int dev, float *peak, float *rms, int cap)
     pthread_mutex_unlock(&mu);
     return ch;
 }
-
-EXPORT long long stub_wave_frames(int dev) { return dev == 0 || dev == 1 ? levels[dev].frames : 0; }
 
 EXPORT void stub_reset(void)
 {
