@@ -162,6 +162,23 @@ namespace DualSenseRain
             public Guid SubFormat;
         }
 
+        // 0xFFFE is WAVE_FORMAT_EXTENSIBLE, and the GUID is the PCM subformat. Mask 0x33 is
+        // FL|FR|BL|BR (0x1|0x2|0x10|0x20), so channels 3–4 land on the rear pair that feeds
+        // the motors.
+        internal static WAVEFORMATEXTENSIBLE Pcm16(int rate, int channels) => new WAVEFORMATEXTENSIBLE
+        {
+            wFormatTag = 0xFFFE,
+            nChannels = (ushort)channels,
+            nSamplesPerSec = (uint)rate,
+            wBitsPerSample = 16,
+            nBlockAlign = (ushort)(channels * 2),
+            nAvgBytesPerSec = (uint)(rate * channels * 2),
+            cbSize = 22,
+            wValidBitsPerSample = 16,
+            dwChannelMask = 0x33,
+            SubFormat = new Guid("00000001-0000-0010-8000-00aa00389b71")
+        };
+
         /// <summary>
         /// Field order has to match the native WAVEHDR, because Loop and Start read and write it in
         /// unmanaged memory through PtrToStructure and StructureToPtr.
@@ -499,22 +516,7 @@ namespace DualSenseRain
                 speakerOnly = true;
             }
 
-            // 0xFFFE is WAVE_FORMAT_EXTENSIBLE, and the GUID is the PCM subformat. Mask 0x33 is
-            // FL|FR|BL|BR (0x1|0x2|0x10|0x20), so channels 3–4 land on the rear pair that feeds
-            // the motors.
-            var fmt = new WAVEFORMATEXTENSIBLE
-            {
-                wFormatTag = 0xFFFE,
-                nChannels = Channels,
-                nSamplesPerSec = Rate,
-                wBitsPerSample = 16,
-                nBlockAlign = Channels * 2,
-                nAvgBytesPerSec = Rate * Channels * 2,
-                cbSize = 22,
-                wValidBitsPerSample = 16,
-                dwChannelMask = 0x33,
-                SubFormat = new Guid("00000001-0000-0010-8000-00aa00389b71")
-            };
+            var fmt = Pcm16(Rate, Channels);
             int res = waveOutOpen(out hWave, (uint)dev, ref fmt, IntPtr.Zero, IntPtr.Zero, 0u);
             if (res != 0)
             {
