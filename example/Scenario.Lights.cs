@@ -70,13 +70,7 @@ namespace Example
         static void GameOver(bool win) => new GameObject("Run").AddComponent<Run>().GameOver(new RunReport { gameEnding = new GameEndingDef { isWin = win } });
 
         // lightbar Health|Survivor|Off, leds Health|Player1|Off: the plug-in's Lightbar settings.
-        public static void Lightbar(string[] a) => SetEnum("Mode", a[0]);
-        public static void Leds(string[] a) => SetEnum("PlayerLeds", a[0]);
-
-        static void SetEnum(string key, string value)
-        {
-            foreach (var e in Host.Plugin.Config.Entries)
-                if (e.Section == "Lightbar" && e.Key == key) e.BoxedValue = Enum.Parse(e.DefaultValue.GetType(), value);
-        }
+        public static void Lightbar(string[] a) => Host.Option("Lightbar", "Mode", a[0]);
+        public static void Leds(string[] a) => Host.Option("Lightbar", "PlayerLeds", a[0]);
     }
 }

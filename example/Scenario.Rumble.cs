@@ -87,12 +87,6 @@ namespace Example
         }
 
         // haptics on|off: the plug-in's Haptics.Enabled setting.
-        public static void Haptics(string[] a) => Setting("Haptics", "Enabled", a[0] == "on");
-
-        static void Setting(string section, string key, object value)
-        {
-            foreach (var e in Host.Plugin.Config.Entries)
-                if (e.Section == section && e.Key == key) e.BoxedValue = value;
-        }
+        public static void Haptics(string[] a) => Host.Option("Haptics", "Enabled", (a[0] == "on").ToString());
     }
 }

@@ -491,7 +491,6 @@ namespace DualSenseRain
             try { harmony?.UnpatchAll(harmony.Id); } catch { }
             lights?.Dispose();
             pad?.Dispose();
-            gyro?.Stop();
             speaker?.Dispose();
             hd?.Dispose();
             pc?.Dispose();

@@ -356,7 +356,7 @@ namespace UnityEngine
             colliders.RemoveAll(c => !c);
             foreach (var c in colliders)
             {
-                if (!c || direction.y >= 0f || origin.x < c.min.x || origin.x > c.max.x || origin.z < c.min.z || origin.z > c.max.z) continue;
+                if (direction.y >= 0f || origin.x < c.min.x || origin.x > c.max.x || origin.z < c.min.z || origin.z > c.max.z) continue;
                 float d = origin.y - c.max.y;
                 if (d < 0f || d > best) continue;
                 best = d;

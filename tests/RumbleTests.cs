@@ -53,12 +53,12 @@ namespace Tests
             Commando();
             try
             {
-                foreach (var e in Host.Plugin.Config.Entries) if (e.Key == "DirectionalDamage") e.BoxedValue = false;
+                Host.Option("Haptics", "DirectionalDamage", "false");
                 Run("hit right 10", "frames 1");
                 var off = Motors();
                 Assert.True(off.L > off.R && off.R > 0, off.ToString());   // centred: heavy on the left, light on the right
             }
-            finally { foreach (var e in Host.Plugin.Config.Entries) if (e.Key == "DirectionalDamage") e.BoxedValue = true; }
+            finally { Host.Option("Haptics", "DirectionalDamage", "true"); }
         }
 
         [Fact]

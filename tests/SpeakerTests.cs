@@ -76,8 +76,6 @@ namespace Tests
             finally { Directory.Delete(Host.BankDir, true); Host.Unload(); }
         }
 
-        static void OnlyInController(bool on) { foreach (var e in Host.Plugin.Config.Entries) if (e.Key == "OnlyInController") e.BoxedValue = on; }
-
         [Fact]
         public void GameSpeakerClaimsListedEventsAndTheirQuickRepeatsOnly()
         {
@@ -98,9 +96,8 @@ namespace Tests
             Assert.Equal(new[] { "Play_UI_chest_unlock", "stop " + id }, AkSoundEngine.Played.Skip(before));
 
             // OnlyInController off: the pad plays it and so does the game.
-            OnlyInController(false);
-            try { Assert.Contains("played", Run("frames 10", "sound Play_UI_menuClick")); }
-            finally { OnlyInController(true); Host.Unload(); }
+            try { Assert.Contains("played", Run("speaker OnlyInController false", "frames 10", "sound Play_UI_menuClick")); }
+            finally { Run("speaker OnlyInController true"); Host.Unload(); }
         }
 
         [Fact]
