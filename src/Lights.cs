@@ -403,13 +403,13 @@ namespace DualSenseRain
                 if (now - portalStart > 6f) portalTransit = false;
             }
             Color paint = c;
-            // The loop runs backwards so RemoveAt doesn't skip entries. Lower indices are blended
-            // last and end up on top.
-            for (int i = flashes.Count - 1; i >= 0; i--)
+            // Oldest first, so the newest flash is blended last and ends up on top; i steps back
+            // after RemoveAt so no entry is skipped.
+            for (int i = 0; i < flashes.Count; i++)
             {
                 Flash f = flashes[i]; float t = now - f.Start;
                 float total = f.Attack + f.Hold + f.Fade;
-                if (t >= total) { flashes.RemoveAt(i); continue; }
+                if (t >= total) { flashes.RemoveAt(i--); continue; }
                 // Zero Attack jumps straight to full. Fade is floored at 0.001 to avoid dividing
                 // by zero.
                 float k = t < f.Attack ? (f.Attack > 0 ? t / f.Attack : 1f)

@@ -31,6 +31,8 @@ namespace Tests
 
             Run("drop Tier3", "frames 5");
             Assert.Equal("E8543B", Light());                               // a drop flashes its tier colour
+            Run("frames 60", "pickup 12", "frames 2");
+            Assert.Equal("0D0014", Light());                               // a cursed pickup: the dark flash over its blink
             Run("frames 60", "die", "frames 2");
             Assert.Equal("11111", Leds());                                 // death: red flash, then the bar runs out
             Assert.Equal(255, Rgb().r);
