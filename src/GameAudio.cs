@@ -173,10 +173,12 @@ namespace DualSenseRain
                         // This walks up from the bank's folder until the parent is PluginsDir, so
                         // dir becomes the top plugin folder. For example,
                         // PluginsDir/A/sounds/x.bnk gives PluginsDir/A, and every dll under A is
-                        // scanned.
+                        // scanned. A bank lying in PluginsDir itself keeps PluginsDir.
+                        string top = Path.GetFullPath(PluginsDir).TrimEnd('\\', '/');
                         while (dir != null && Path.GetDirectoryName(dir) != null &&
+                            !string.Equals(Path.GetFullPath(dir).TrimEnd('\\', '/'), top, StringComparison.OrdinalIgnoreCase) &&
                             !string.Equals(Path.GetFullPath(Path.GetDirectoryName(dir)).TrimEnd('\\', '/'),
-                                Path.GetFullPath(PluginsDir).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
+                                top, StringComparison.OrdinalIgnoreCase))
                             dir = Path.GetDirectoryName(dir);
                         if (dir == null) continue;
                         var names = new HashSet<string>();

@@ -129,15 +129,19 @@ namespace Tests
                 });
                 Host.WriteBank(Path.Combine(Host.BankDir, "char_Toolbot.bnk"), new (byte, byte[])[0], new[] { (3010u, Host.Wem(80f, 0.05f)) });
                 File.WriteAllText(Path.Combine(Host.BankDir, "char_Toolbot.txt"), "\t3010\tMULT_walk_loop_01\t3010.wem\t\t\\Actor-Mixer Hierarchy\\Toolbot\\MULT_walk_loop_01\t\n");
+                // A mod's bank straight in the plugins folder, its reload event named in the mod's dll beside it.
+                Host.WriteBank(Path.Combine(BepInEx.Paths.PluginPath, "Mod.bnk"), new[] { Host.Event(Id("Play_Mod_reload"), 1305), Host.Action(1305, 1207), Host.Sound(1207, 3011) },
+                    new[] { (3011u, Host.Wem(200f, 0.02f)) });
+                File.WriteAllBytes(Path.Combine(BepInEx.Paths.PluginPath, "Mod.dll"), Encoding.Unicode.GetBytes("Play_Mod_reload"));
             }
             try
             {
                 var log = Load(Banks);
                 Assert.Contains("Звуки игры загружены: в динамик 3, шагов по поверхностям 3 (rock 1, metal 1), езда/бег: ToolbotBody.", log);
-                Assert.Contains("Звуки перезарядки из игры и модов: 1 событий.", log);
+                Assert.Contains("Звуки перезарядки из игры и модов: 2 событий.", log);
                 Assert.Contains("vgmstream: 3004 не декодировался (-2)", log);
             }
-            finally { Directory.Delete(Host.BankDir, true); Host.Unload(); }
+            finally { Directory.Delete(Host.BankDir, true); Directory.Delete(BepInEx.Paths.PluginPath, true); Host.Unload(); }
         }
 
         static readonly Func<string, int, float[]> LoadWav = (Func<string, int, float[]>)typeof(DualSenseRain.Plugin).Assembly
