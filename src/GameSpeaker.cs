@@ -167,6 +167,8 @@ namespace DualSenseRain
         public float PcCopyVolume = 0.01f;
 
         public float CaptureGain = 1f;
+        // The output volume the route was accepted with; SetVolume sends it again.
+        private float outputVolume = 1f;
 
         // Проверка и захват.
         private float detectAt = -1f;
@@ -505,14 +507,14 @@ namespace DualSenseRain
                 // volume to 0.05 at half strength or more. The signal then does not follow the
                 // computer output, so that output is silenced completely.
                 bool genuine = peak2 >= 0.5f * peak1;
-                if (genuine) { AkSoundEngine.SetOutputVolume(outputId, 0f); CaptureGain = 1f; }
+                if (genuine) { AkSoundEngine.SetOutputVolume(outputId, outputVolume = 0f); CaptureGain = 1f; }
                 else
                 {
                     // Otherwise the capture follows the output volume, so the computer copy stays
                     // at the clamped PcCopyVolume and the captured samples are boosted back. The
                     // default 0.01 gives a gain of 100. The 0.003 floor caps the gain near 333.
                     float v = Mathf.Clamp(PcCopyVolume, 0.003f, 1f);
-                    AkSoundEngine.SetOutputVolume(outputId, v);
+                    AkSoundEngine.SetOutputVolume(outputId, outputVolume = v);
                     CaptureGain = 1f / v;
                 }
                 routeLog.Add(genuine ? "копия на колонках ПК выключена" : "копия на колонках ПК " + Mathf.Clamp(PcCopyVolume, 0.003f, 1f).ToString("0.###"));
@@ -676,7 +678,7 @@ namespace DualSenseRain
             lastUiVol = ui; lastBodyVol = body; lastHitVol = hits;
             try
             {
-                AkSoundEngine.SetOutputVolume(outputId, 1f);
+                AkSoundEngine.SetOutputVolume(outputId, outputVolume);
                 AkSoundEngine.SetGameObjectOutputBusVolume(uiEmitter, listener, Mathf.Clamp01(ui));
                 AkSoundEngine.SetGameObjectOutputBusVolume(bodyEmitter, listener, Mathf.Clamp01(body));
                 AkSoundEngine.SetGameObjectOutputBusVolume(hitEmitter, listener, Mathf.Clamp01(hits));
@@ -853,12 +855,13 @@ namespace DualSenseRain
 
         public void Dispose()
         {
-            // Nothing is released unless a route was accepted. Routes that failed already removed
-            // their output in EndRoute.
-            if (!Ready) return;
+            // Nothing is released unless a route was accepted or is still being tested. Routes
+            // that failed already removed their output in EndRoute.
+            if (!Ready && !testing) return;
             try { if (capturing) AkSoundEngine.StopDeviceCapture(outputId); } catch { }
             try { AkSoundEngine.RemoveOutput(outputId); } catch { }
             Ready = false;
+            testing = false;
             capturing = false;
             pushing = false;
         }
