@@ -141,6 +141,9 @@ namespace DualSenseRain
             // left as it was.
             if (seq == lastSeq) return; // нового кадра тача нет
             lastSeq = seq;
+            // The click's release edge is taken in every mode below, so a click let go in a menu,
+            // on the scoreboard or while waiting for a lift leaves no game button held.
+            if (!click && wasClick) ReleaseClick();
             bool down2; float x2, y2;
             gyro.Touch2Snapshot(out down2, out x2, out y2);
             // Смена режима: ждём отпускания пальца и только потом
@@ -185,7 +188,6 @@ namespace DualSenseRain
                 // A click consumes the touch: it can no longer become a swipe or a tap.
                 swipeFired = true;
             }
-            else if (!click && wasClick) ReleaseClick();
             wasClick = click;
 
             if (down && !wasDown)
