@@ -78,7 +78,7 @@ namespace DualSenseRain
                 return loops.TryGetValue(bodyName, out var l) ? l : null;
         }
 
-        private float lastReloadAt;
+        private long lastReloadAt;
         private uint lastReloadId;
 
         /// <summary>Звук перезарядки по имени события (должно содержать
@@ -97,11 +97,10 @@ namespace DualSenseRain
             lock (reloads)
             {
                 if (!reloads.TryGetValue(id, out var clips) || clips.Count == 0) return null;
-                // TickCount is in milliseconds, which makes now a value in seconds and puts the 50
-                // ms window at 0.050.
-                float now = Environment.TickCount / 1000f;
+                // TickCount64 is in milliseconds and does not wrap, so the window is 50.
+                long now = Environment.TickCount64;
                 // повтор того же события в течение 50 мс не играется
-                if (id == lastReloadId && now - lastReloadAt < 0.050f) return null;
+                if (id == lastReloadId && now - lastReloadAt < 50) return null;
                 // Only the last id is remembered, so two different events played alternately are
                 // never suppressed.
                 lastReloadId = id;

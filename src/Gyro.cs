@@ -140,7 +140,7 @@ namespace DualSenseRain
             inputLength = inputLen;
             // Calibration restarts on every connection, and no rotation is produced until it
             // completes.
-            biasReady = false; sumN = 0; stillTime = 0f;
+            biasReady = false; sumX = sumY = sumZ = 0; sumN = 0; stillTime = 0f;
             running = true;
             thread = new Thread(ReadLoop) { IsBackground = true, Name = "DualSenseRain Gyro" };
             thread.Start();

@@ -750,8 +750,9 @@ namespace DualSenseRain
             })
             { IsBackground = true, Name = "DualSenseRain HD haptics (WASAPI)", Priority = ThreadPriority.Highest };
             thread.Start();
-            // Waits up to 3 s for the open. On failure it clears running and joins the thread.
-            ready.WaitOne(3000);
+            // Waits up to 3 s for the open. On failure it clears running and joins the thread. Once
+            // signalled, the event is no longer touched by the thread and is released.
+            if (ready.WaitOne(3000)) ready.Dispose();
             err = openErr ?? "таймаут";
             if (wasapi != null) return true;
 

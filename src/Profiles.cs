@@ -281,10 +281,7 @@ namespace DualSenseRain
             StepFeel("AcolyteBody", 1.25f, soft: true);
 
             // railgunner reload: full resistance on both triggers
-            Reload("Railgunner.Reload.Reloading", SkillSlot.Primary, always: true);
-            // The Reload call above goes through Hold, which writes HoldHeavy, HoldLight and
-            // HoldRamp as zero. The held rumble Railgunner() gave this state therefore ends as
-            // zeros, because this section runs later.
+            // Railgunner() already gave the primary its lock and the held rumble, kept here.
             var rl = St("EntityStates.Railgunner.Reload.Reloading");
             // Adds the secondary as a second trigger with the same TFx.Res(0, 8) that Reload gives
             // the primary.
@@ -776,10 +773,9 @@ namespace DualSenseRain
             // Both charged shots use TFx.Charge(2, 1.0f, 32) with ramp 1; Tuning adds HoldModHz 6.
             Hold("Railgunner.Weapon.ChargeSnipeSuper", SkillSlot.Primary, TFx.Charge(2, 1.0f, 32), 0.1f, 0.3f, 1);
             Hold("Railgunner.Weapon.ChargeSnipeCryo", SkillSlot.Primary, TFx.Charge(2, 1.0f, 32), 0.1f, 0.3f, 1);
-            // The primary lock is set here and again, with the same arguments, in Footsteps.
+            // The primary lock; Footsteps adds the secondary.
             Reload("Railgunner.Reload.Reloading", SkillSlot.Primary, always: true);
-            // Sets a 0.04 light rumble on the reload state. The Reload call in Footsteps runs
-            // later and writes it back to zero.
+            // Sets a 0.04 light rumble on the reload state.
             Rumble("Railgunner.Reload.Reloading", 0f, 0.04f);
             Hit("Railgunner.Reload.BoostConfirm", 0.2f, 0.8f, 0.14f);
             Hit("Railgunner.Weapon.FireMineConcussive", 0.35f, 0.3f, 0.12f);

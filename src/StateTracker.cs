@@ -280,8 +280,9 @@ internal sealed class StateTracker
             lateFired.Add(a.State);
             if (a.Fx.LateEnter.IsSet) into.Add(a.Fx.LateEnter);   // once per state instance
         }
-        // Ended states are never removed one by one, so the set is emptied whole to stay bounded.
-        if (lateFired.Count > 64) lateFired.Clear();
+        // Ended states are never removed one by one, so past 64 they are dropped all at once; the
+        // states still running stay marked.
+        if (lateFired.Count > 64) lateFired.RemoveWhere(s => !current.Exists(a => a.State == s));
     }
 
     // Held rumble summed over the active states, heavy and light motors apart.

@@ -139,6 +139,7 @@ internal static class SurfaceProbe
                 }
             }
             catch { }
+            if (meshes.Count > 256) meshes.Clear();
             meshes[k] = m;
         }
         if (m.col == null) return -1;
