@@ -7,7 +7,7 @@ namespace DualSenseRain;
 internal static class SurfaceProbe
 {
     static readonly Dictionary<int, Mat> mats = new();
-    static readonly Dictionary<int, Mesh0> meshes = new();
+    static readonly Dictionary<int, MeshColors> meshes = new();
     static readonly Dictionary<string, string> kinds = new();
 
     sealed class Mat
@@ -17,7 +17,7 @@ internal static class SurfaceProbe
         public float bias;
         public bool snowOn;
     }
-    sealed class Mesh0 { public Color32[] col; public int[] tri; }
+    sealed class MeshColors { public Color32[] col; public int[] tri; }
 
     static readonly Dictionary<int, Renderer> rends = new();
 
@@ -46,7 +46,7 @@ internal static class SurfaceProbe
     {
         LastDetail = null;
         LastSd = sd;
-        var s0 = ((sd ?? "") as string)?.ToLowerInvariant() ?? "";
+        var s0 = (sd ?? "").ToLowerInvariant();
         // Liquids, Solus and ice as reported by RoR2 are never overridden.
         if (s0.Contains("water") || s0.Contains("lava") || s0.Contains("solus") || s0.Contains("ice")) return sd;
         var col = hit.collider;
@@ -97,13 +97,13 @@ internal static class SurfaceProbe
         string sh = shader ? shader.name : "";
         if (sh.Contains("Snow Topped")) i.shader = 1;
         else if (sh.Contains("Terrain Blend")) i.shader = 2;
-        i.top = T(m, "_SnowTex");
-        i.main = T(m, "_MainTex");
-        i.red = T(m, "_RedChannelTopTex");
+        i.top = TextureName(m, "_SnowTex");
+        i.main = TextureName(m, "_MainTex");
+        i.red = TextureName(m, "_RedChannelTopTex");
         // A missing side texture reuses the top one.
-        i.redSide = T(m, "_RedChannelSideTex") ?? i.red;
-        i.green = T(m, "_GreenChannelTex");
-        i.blue = T(m, "_BlueChannelTex");
+        i.redSide = TextureName(m, "_RedChannelSideTex") ?? i.red;
+        i.green = TextureName(m, "_GreenChannelTex");
+        i.blue = TextureName(m, "_BlueChannelTex");
         if (m.HasProperty("_SnowBias")) i.bias = m.GetFloat("_SnowBias");
         i.snowOn = i.shader == 2 && m.HasProperty("_SnowOn") && m.GetFloat("_SnowOn") > 0.5f;
         // With no main texture, the material name is classified instead.
@@ -113,7 +113,7 @@ internal static class SurfaceProbe
         return i;
     }
 
-    static string T(Material m, string prop)
+    static string TextureName(Material m, string prop)
     {
         if (!m.HasProperty(prop)) return null;
         var t = m.GetTexture(prop);
@@ -129,7 +129,7 @@ internal static class SurfaceProbe
         int k = mesh.GetInstanceID();
         if (!meshes.TryGetValue(k, out var m))
         {
-            m = new Mesh0();
+            m = new MeshColors();
             try
             {
                 if (mesh.isReadable)
