@@ -32,7 +32,7 @@ namespace DualSenseRain
         private readonly object sync = new object();
         private readonly List<Transient> pending = new List<Transient>();
         private readonly List<Transient> active = new List<Transient>();
-        public readonly ToneSynth Speaker = new ToneSynth(48000);
+        public readonly ToneSynth Speaker = new ToneSynth(Rate);
 
         // ───── кусок игрового звука — в динамик геймпада
 
@@ -72,7 +72,7 @@ namespace DualSenseRain
         private float loopAmp;
 
         // кольцо игрового звука
-        private readonly float[] gameRing = new float[48000 * 1];   // 1 с @48 кГц
+        private readonly float[] gameRing = new float[Rate];   // 1 с @48 кГц
         private readonly float[] fout = new float[16384];        // интерливинг для нативного потока
 
         private readonly float[] gScratch = new float[4096];
@@ -99,7 +99,7 @@ namespace DualSenseRain
         private static readonly float lb0, lb1, lb2, la1, la2;
 
         // кольцо звука→хаптики
-        private readonly float[] hRing = new float[48000 * 1];
+        private readonly float[] hRing = new float[Rate];
         private readonly float[] hScratch = new float[4096];
         private readonly object hLock = new object();
         private int hHead, hCount;
@@ -296,7 +296,7 @@ namespace DualSenseRain
             // Resampling picks the nearest earlier frame with no interpolation. At 44100 Hz the
             // step is 0.91875, so some frames are repeated. At 96000 Hz the step is 2 and every
             // other frame is skipped.
-            double step = rate > 0 && rate != Rate ? rate / 48000d : 1d;
+            double step = rate > 0 && rate != Rate ? rate / (double)Rate : 1d;
             lock (gLock)
             {
                 double pos = 0d;
@@ -354,7 +354,7 @@ namespace DualSenseRain
         public void PushHaptic(float[] src, int n, int rate)
         {
             if (n <= 0) return;
-            double step = rate > 0 && rate != Rate ? rate / 48000d : 1d;
+            double step = rate > 0 && rate != Rate ? rate / (double)Rate : 1d;
             lock (hLock)
             {
                 double pos = 0d;

@@ -11,7 +11,7 @@ namespace DualSenseRain;
 internal sealed class StateTracker
 {
     // A profile slot that means "whatever slot the machine was last activated from".
-    const SkillSlot ByMachine = (SkillSlot)50;
+    const SkillSlot ByMachine = Profiles.AutoSlot;
 
     CharacterBody body;
     EntityStateMachine[] machines = Array.Empty<EntityStateMachine>();
