@@ -475,7 +475,7 @@ namespace DualSenseRain
                 env += (ae - env) * (ae > env ? 0.3f : (float)F);
                 nz ^= nz << 13; nz ^= nz >> 17; nz ^= nz << 5;
                 // The low 16 bits are mapped to [-1, 1) and smoothed with a one-pole step of 0.04.
-                tr += (((float)(nz & 0xFFFF) / 32768f - 1) - tr) * 0.04f;
+                tr += (((nz & 0xFFFF) / 32768f - 1) - tr) * 0.04f;
                 // тон gval, при rate > 0 с медленной модуляцией частоты
                 double tf = gval * (rate > 0 ? 1 + 0.25 * Math.Sin(2 * Math.PI * rate * i / sr) : 1);
                 ph += 2 * Math.PI * tf / sr;

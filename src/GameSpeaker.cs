@@ -340,10 +340,9 @@ namespace DualSenseRain
             // others.
             foreach (var pad in pads.Where(x => !x.pinned).Concat(pads.Where(x => x.pinned)))
             {
-                var p = pad;
                 routes.Add(new RouteTry {
-                    Label = "«" + p.name + "»",
-                    Make = () => new AkOutputSettings("System", p.id, AkChannelConfig.Standard(0x3u))});
+                    Label = "«" + pad.name + "»",
+                    Make = () => new AkOutputSettings("System", pad.id, AkChannelConfig.Standard(0x3u))});
             }
             Log("Звуки игры в динамик: проверяю пути — " + string.Join(", ", routes.Select(r => r.Label)) + ".");
         }

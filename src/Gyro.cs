@@ -182,16 +182,15 @@ namespace DualSenseRain
                     // 0 means the read timed out. A negative value means it failed.
                     if (rd == 0) continue; // таймаут
                     bool ok = rd > 0;
-                    uint got = (uint)(ok ? rd : 0);
                     // Short successful reads are dropped. After a failed read, wait 50 ms and exit
                     // once the handle is invalid or closed.
-                    if (!ok || got < 40) { if (ok) continue; Thread.Sleep(50); if (handle == null || handle.IsInvalid) break; if (handle.IsClosed) { return; } continue; }
+                    if (!ok || rd < 40) { if (ok) continue; Thread.Sleep(50); if (handle == null || handle.IsInvalid) break; if (handle.IsClosed) { return; } continue; }
 
                     int off;
                     // Report 0x01 (not over Bluetooth) has its data from offset 1, and report 0x31
                     // from offset 2. The length checks keep off + 53 inside the received bytes.
-                    if (buf[0] == 0x01 && !bluetooth && got >= 64) off = 1;
-                    else if (buf[0] == 0x31 && got >= 78) off = 2;
+                    if (buf[0] == 0x01 && !bluetooth && rd >= 64) off = 1;
+                    else if (buf[0] == 0x31 && rd >= 78) off = 2;
                     else continue;
 
                     byte l2 = buf[off + 4];

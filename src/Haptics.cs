@@ -383,9 +383,8 @@ namespace DualSenseRain
                 light += total * k * right * (it.pan == 0.5f ? it.light / Mathf.Max(0.0001f, total) : 0.75f);
             }
 
-            float m2 = MasterScale.Value * (user?.userProfile?.gamepadVibrationScale ?? 1f);
-            heavyOut = (byte)Mathf.RoundToInt(Mathf.Clamp01(heavy * m2) * 255f);
-            lightOut = (byte)Mathf.RoundToInt(Mathf.Clamp01(light * m2) * 255f);
+            heavyOut = (byte)Mathf.RoundToInt(Mathf.Clamp01(heavy * master) * 255f);
+            lightOut = (byte)Mathf.RoundToInt(Mathf.Clamp01(light * master) * 255f);
         }
 
         void Attach(CharacterBody body)

@@ -55,9 +55,8 @@ namespace DualSenseRain
         private static void GetButtonPostfix(Rewired.Player __instance, int actionId, ref bool __result)
         {
             var plugin = Plugin.Instance;
-            // Only the local input player's queries are altered; the object cast forces a plain
-            // reference comparison.
-            if (plugin == null || (object)__instance != Plugin.LocalInputPlayer) return;
+            // Only the local input player's queries are altered.
+            if (plugin == null || __instance != Plugin.LocalInputPlayer) return;
             // Action 19 is the same action the "info" overloads handle. Suppression overrides a
             // real press. Otherwise touch input can only turn false into true and never clears a
             // press.
@@ -71,7 +70,7 @@ namespace DualSenseRain
             // Already pressed, so there is nothing to add and the plugin lookup is skipped.
             if (__result) return;
             var plugin = Plugin.Instance;
-            if (plugin == null || (object)__instance != Plugin.LocalInputPlayer) return;
+            if (plugin == null || __instance != Plugin.LocalInputPlayer) return;
             if (plugin.TouchDown(actionId)) __result = true;
         }
 
@@ -82,7 +81,7 @@ namespace DualSenseRain
             // untouched.
             if (actionName != "info") return;
             var plugin = Plugin.Instance;
-            if (plugin == null || (object)__instance != Plugin.LocalInputPlayer) return;
+            if (plugin == null || __instance != Plugin.LocalInputPlayer) return;
             if (plugin.TouchSuppressInfo) { __result = false; return; }
             if (plugin.TouchHeld(19)) __result = true;
         }
@@ -94,11 +93,11 @@ namespace DualSenseRain
             if (actionName != "info")
             {
                 // For names other than info, touch presses are added but never suppressed.
-                if (!__result && plugin != null && plugin.TouchDownName(actionName) && (object)__instance == Plugin.LocalInputPlayer)
+                if (!__result && plugin != null && plugin.TouchDownName(actionName) && __instance == Plugin.LocalInputPlayer)
                     __result = true;
                 return;
             }
-            if (plugin == null || (object)__instance != Plugin.LocalInputPlayer) return;
+            if (plugin == null || __instance != Plugin.LocalInputPlayer) return;
             if (plugin.TouchSuppressInfo) { __result = false; return; }
             if (plugin.TouchDown(19)) __result = true;
         }
