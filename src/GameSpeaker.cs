@@ -46,8 +46,8 @@ namespace DualSenseRain
         public Action<float[], int, int, int> Sink;
         private bool calibrating;
         private float calibStart;
-        private float peak1;
-        private float peak2;
+        private float peakBeforeDrop;
+        private float peakAfterDrop;
         private RouteTry route;
         private bool testing;
         private bool capturing;
@@ -267,7 +267,7 @@ namespace DualSenseRain
         }
 
         /// <summary>Пробую добыть звуки игры в динамике геймпада.</summary>
-        public bool Start(string preferName)
+        public bool Start(string hdDeviceName)
         {
             // After a route is accepted or every route has failed, Start does nothing more. While
             // a route is being tested it reports false, and the outcome appears later through
@@ -291,7 +291,7 @@ namespace DualSenseRain
                     bodyEmitter = MakeEmitter("DualSenseRain_SpeakerBody");
                     hitEmitter = MakeEmitter("DualSenseRain_SpeakerHits");
                 }
-                if (!routesBuilt) { BuildRoutes(preferName); routesBuilt = true; }
+                if (!routesBuilt) { BuildRoutes(hdDeviceName); routesBuilt = true; }
                 return NextRoute();
             }
             catch (Exception ex)
@@ -307,7 +307,7 @@ namespace DualSenseRain
         private bool routesBuilt;
         private bool routesDone;
 
-        private void BuildRoutes(string preferName)
+        private void BuildRoutes(string hdDeviceName)
         {
             // Routes that push captured audio to Sink come first and are tried only when a Sink
             // exists. The 0x4 mask is a single centre channel; 0x3 is front left and right.
@@ -323,22 +323,22 @@ namespace DualSenseRain
                     Push = true, Calibrate = true});
             }
 
-            var pads = new List<(string name, uint id, bool pinned)>();
+            var pads = new List<(string name, uint id, bool usedByHd)>();
             uint count = AkSoundEngine.GetWindowsDeviceCount(AkAudioDeviceState.AkDeviceState_Active);
             for (int i = 0; i < count; i++)
             {
-                uint win = 0;
-                string u = AkSoundEngine.GetWindowsDeviceName(i, ref win, AkAudioDeviceState.AkDeviceState_Active) ?? "";
-                string k = u.ToLowerInvariant();
+                uint deviceId = 0;
+                string deviceName = AkSoundEngine.GetWindowsDeviceName(i, ref deviceId, AkAudioDeviceState.AkDeviceState_Active) ?? "";
+                string k = deviceName.ToLowerInvariant();
                 // Only active Windows devices whose name looks like the gamepad become direct
                 // routes.
                 if (!k.Contains("dualsense") && !k.Contains("wireless controller")) continue;
-                bool pinned = !string.IsNullOrEmpty(preferName) && u.StartsWith(preferName, StringComparison.OrdinalIgnoreCase);
-                pads.Add((u, win, pinned));
+                bool usedByHd = !string.IsNullOrEmpty(hdDeviceName) && deviceName.StartsWith(hdDeviceName, StringComparison.OrdinalIgnoreCase);
+                pads.Add((deviceName, deviceId, usedByHd));
             }
-            // Pads matching preferName go to the end of the list, so they are tried after the
+            // Pads matching hdDeviceName go to the end of the list, so they are tried after the
             // others.
-            foreach (var pad in pads.Where(x => !x.pinned).Concat(pads.Where(x => x.pinned)))
+            foreach (var pad in pads.Where(x => !x.usedByHd).Concat(pads.Where(x => x.usedByHd)))
             {
                 routes.Add(new RouteTry {
                     Label = "«" + pad.name + "»",
@@ -496,16 +496,16 @@ namespace DualSenseRain
             if (calibrating)
             {
                 float c = now - calibStart;
-                if (c > 0.05f) peak2 = Mathf.Max(peak2, peak);
+                if (c > 0.05f) peakAfterDrop = Mathf.Max(peakAfterDrop, peak);
                 // Calibration sets testPosts to 1, so the test event is posted exactly once more,
-                // 0.10 s after the volume drop. peak2 only counts from 0.05 s on.
+                // 0.10 s after the volume drop. peakAfterDrop only counts from 0.05 s on.
                 if (testPosts == 1 && c > 0.10f) PostTest();
                 if (c < 0.90f) return;
                 calibrating = false;
                 // The copy is judged genuine when the pad's peak survives the drop of output
                 // volume to 0.05 at half strength or more. The signal then does not follow the
                 // computer output, so that output is silenced completely.
-                bool genuine = peak2 >= 0.5f * peak1;
+                bool genuine = peakAfterDrop >= 0.5f * peakBeforeDrop;
                 if (genuine) { AkSoundEngine.SetOutputVolume(outputId, outputVolume = 0f); CaptureGain = 1f; }
                 else
                 {
@@ -537,8 +537,8 @@ namespace DualSenseRain
                 {
                     calibrating = true;
                     calibStart = now;
-                    peak1 = testPeak;
-                    peak2 = 0f;
+                    peakBeforeDrop = testPeak;
+                    peakAfterDrop = 0f;
                     testPosts = 1;
                     AkSoundEngine.SetOutputVolume(outputId, 0.05f);
                     return;
@@ -723,16 +723,16 @@ namespace DualSenseRain
                 return;
             }
 
-            uint actual = AkSoundEngine.GetIDFromString(name);
-            if (uiIds.Contains(actual)) { Repost(actual, uiEmitter); return; }
-            if (hitIds.Contains(actual)) { if (HitSounds) Repost(actual, hitEmitter, always: false, gap: 0.05f); return; }
+            uint eventId = AkSoundEngine.GetIDFromString(name);
+            if (uiIds.Contains(eventId)) { Repost(eventId, uiEmitter); return; }
+            if (hitIds.Contains(eventId)) { if (HitSounds) Repost(eventId, hitEmitter, always: false, gap: 0.05f); return; }
             if (!name.StartsWith("Play_") && !name.StartsWith("Stop_")) return;
 
             string ln = name.ToLowerInvariant();
             // Non-looping world interactions are mirrored only within 25 units of the local body,
             // compared as a squared distance of 625.
             if (go && name.StartsWith("Play_") && !ln.Contains("loop") && IsWorldEvent(ln) && NearLocal(go, 25f))
-            { Repost(actual, uiEmitter); return; }
+            { Repost(eventId, uiEmitter); return; }
 
             if (!SkillSounds || !go || !name.StartsWith("Play_") || ln.Contains("loop")) return;
             if (!IsLocalBody(go))
@@ -743,7 +743,7 @@ namespace DualSenseRain
                 if ((ln.Contains("explo") || ln.Contains("detonat") || ln.Contains("impact") || ln.Contains("blast") || ln.Contains("boom"))
                     && Time.unscaledTime - LastLocalBlastAt < 0.4f
                     && (go.transform.position - LastLocalBlastPos).sqrMagnitude < 100f)
-                { Repost(actual, bodyEmitter, always: false, gap: 0.06f); }
+                { Repost(eventId, bodyEmitter, always: false, gap: 0.06f); }
                 return;
             }
             // Own-body sounds reach the pad only while an ability window is open. Movement, voice,
@@ -752,7 +752,7 @@ namespace DualSenseRain
             if (ln.Contains("step") || ln.Contains("land") || ln.Contains("jump")
                 || ln.Contains("_vo") || ln.Contains("sprint") || ln.Contains("hurt") || ln.Contains("death")
                 || ln.Contains("spawn") || ln.Contains("foley") || ln.Contains("idle") || ln.Contains("item_proc") || ln.Contains("buff")) return;
-            Repost(actual, bodyEmitter);
+            Repost(eventId, bodyEmitter);
         }
 
         public static void OpenAbilityWindow(float seconds)

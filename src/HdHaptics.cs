@@ -109,7 +109,7 @@ namespace DualSenseRain
         private float hEnv, hEnvF, hNoise;
         private double hPh;
         private float hAgc = 4f;
-        private uint rng2 = 0x01234567u;
+        private uint hapticRng = 0x01234567u;
         public float HapticPeak;
 
         private float panNow = 0.5f;
@@ -376,10 +376,10 @@ namespace DualSenseRain
                     float high = v - low;
                     float highAbs = high < 0f ? -high : high;
                     hEnvF += (highAbs - hEnvF) * (highAbs > hEnvF ? 0.3f : 0.004f);
-                    rng2 ^= rng2 << 13;
-                    rng2 ^= rng2 >> 17;
-                    rng2 ^= rng2 << 5;
-                    hNoise += ((rng2 & 0xFFFFu) / 32768f - 1f - hNoise) * 0.04f;
+                    hapticRng ^= hapticRng << 13;
+                    hapticRng ^= hapticRng >> 17;
+                    hapticRng ^= hapticRng << 5;
+                    hNoise += ((hapticRng & 0xFFFFu) / 32768f - 1f - hNoise) * 0.04f;
                     hPh += 2 * Math.PI * 170 / Rate;
                     if (hPh > 2 * Math.PI) hPh -= 2 * Math.PI;
                     low += hEnvF * (hNoise * 5f + 0.5f * (float)Math.Sin(hPh)) * 1.6f;
