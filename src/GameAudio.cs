@@ -37,7 +37,7 @@ namespace DualSenseRain
         /// <summary>Шаги без DSP-синтеза: только нормализация и DC-фильтр.</summary>
         public static bool RawSteps = false;
         // Петли движения: банк персонажа, подстрока имени медиа, имя тела.
-        private static readonly (string media, string hint, string body)[] LoopMedia =
+        private static readonly (string bank, string hint, string body)[] LoopMedia =
         {
             ("char_Toolbot", "MULT_walk_loop", "ToolbotBody"),
             ("char_chef", "chef_roller_move_loop", "ChefBody"),
@@ -150,9 +150,9 @@ namespace DualSenseRain
                 foreach (string ev in names)
                 {
                     var clips = new List<float[]>();
-                    foreach (uint a in bank.Resolve(ev))
+                    foreach (uint id in bank.Resolve(ev))
                     {
-                        float[] r = Decode(bank, a);
+                        float[] r = Decode(bank, id);
                         if (r != null) clips.Add(GameSounds.ForSpeaker(r));
                     }
                     if (clips.Count == 0) continue;
@@ -187,10 +187,10 @@ namespace DualSenseRain
                             // The dll bytes are decoded as UTF-16 at offsets 0 and 1, because a
                             // string may start on an odd byte and would be garbled at the other
                             // alignment.
-                            for (int enc = 0; enc < 2; enc++)
+                            for (int offset = 0; offset < 2; offset++)
                                 foreach (System.Text.RegularExpressions.Match m in
                                     System.Text.RegularExpressions.Regex.Matches(
-                                        Encoding.Unicode.GetString(dd, enc, dd.Length - enc),
+                                        Encoding.Unicode.GetString(dd, offset, dd.Length - offset),
                                         @"Play_[A-Za-z0-9_]*[Rr]eload[A-Za-z0-9_]*"))
                                     names.Add(m.Value);
                         }
@@ -341,8 +341,8 @@ namespace DualSenseRain
                     // которого есть подстрока hint
                     try
                     {
-                        string txt = Path.Combine(bankDir, lp.media + ".txt"),
-                            bnk = Path.Combine(bankDir, lp.media + ".bnk");
+                        string txt = Path.Combine(bankDir, lp.bank + ".txt"),
+                            bnk = Path.Combine(bankDir, lp.bank + ".bnk");
                         if (!File.Exists(txt) || !File.Exists(bnk)) continue;
                         uint id = 0;
                         foreach (string line in File.ReadAllLines(txt))
@@ -358,7 +358,7 @@ namespace DualSenseRain
                         if (wav == null) continue;
                         lock (loops) loops[lp.body] = ToHaptic(wav, true);
                     }
-                    catch (Exception e) { Log("Звук движения " + lp.media + ": " + e.Message); }
+                    catch (Exception e) { Log("Звук движения " + lp.bank + ": " + e.Message); }
                 }
                 // Ready is set only after all dictionaries are filled, so getters never see a
                 // partial load.
@@ -379,18 +379,18 @@ namespace DualSenseRain
             string wav = Path.Combine(cache, id + ".wav");
             if (!File.Exists(wav))
             {
-                byte[] dec = bank.Wem(id);
-                if (dec == null)
+                byte[] wemData = bank.Wem(id);
+                if (wemData == null)
                 {
                     // When the bank holds no embedded media, this falls back to a loose .wem
                     // beside the banks.
                     string wem = Path.Combine(bankDir, id + ".wem");
                     if (!File.Exists(wem)) return null;
-                    dec = File.ReadAllBytes(wem);
+                    wemData = File.ReadAllBytes(wem);
                 }
                 try
                 {
-                    int r = dsr_vgm_to_wav(dec, dec.Length, wav);
+                    int r = dsr_vgm_to_wav(wemData, wemData.Length, wav);
                     if (r <= 0) { Log($"vgmstream: {id} не декодировался ({r})"); return null; }
                 }
                 catch (Exception ex) { Log("vgmstream: " + ex.Message); return null; }
@@ -423,25 +423,25 @@ namespace DualSenseRain
                 }
                 return raw;
             }
-            double F, freq, gval, trem, mix, rate, drive;
-            freq = 650; gval = 170; F = 0.004; trem = 5; mix = 0.5; rate = 0; drive = 6;
+            double F, freq, toneHz, noiseGain, toneGain, wobbleHz, drive;
+            freq = 650; toneHz = 170; F = 0.004; noiseGain = 5; toneGain = 0.5; wobbleHz = 0; drive = 6;
             switch (mat)
             {
-                case "metal": freq = 1400; gval = 280; F = 0.0006; trem = 1.5; mix = 1.4; drive = 4; break;
-                case "solus": freq = 1600; gval = 330; F = 0.001; trem = 1.0; mix = 1.6; rate = 30; drive = 4; break;
-                case "wood": freq = 500; gval = 135; F = 0.003; trem = 2; mix = 1.1; drive = 5; break;
-                case "snow": freq = 420; gval = 0; F = 0.006; trem = 9; mix = 0; drive = 7; break;
-                case "dirt": freq = 320; gval = 85; F = 0.005; trem = 3; mix = 0.8; drive = 3; break;
-                case "water": freq = 300; gval = 65; F = 0.0012; trem = 4; mix = 0.9; rate = 7; drive = 3; break;
-                // Rock differs slightly from the defaults (gval 175, mix 0.6). Unknown or null
+                case "metal": freq = 1400; toneHz = 280; F = 0.0006; noiseGain = 1.5; toneGain = 1.4; drive = 4; break;
+                case "solus": freq = 1600; toneHz = 330; F = 0.001; noiseGain = 1.0; toneGain = 1.6; wobbleHz = 30; drive = 4; break;
+                case "wood": freq = 500; toneHz = 135; F = 0.003; noiseGain = 2; toneGain = 1.1; drive = 5; break;
+                case "snow": freq = 420; toneHz = 0; F = 0.006; noiseGain = 9; toneGain = 0; drive = 7; break;
+                case "dirt": freq = 320; toneHz = 85; F = 0.005; noiseGain = 3; toneGain = 0.8; drive = 3; break;
+                case "water": freq = 300; toneHz = 65; F = 0.0012; noiseGain = 4; toneGain = 0.9; wobbleHz = 7; drive = 3; break;
+                // Rock differs slightly from the defaults (toneHz 175, toneGain 0.6). Unknown or null
                 // materials keep the defaults.
-                case "rock": freq = 650; gval = 175; F = 0.004; trem = 5; mix = 0.6; drive = 6; break;
+                case "rock": freq = 650; toneHz = 175; F = 0.004; noiseGain = 5; toneGain = 0.6; drive = 6; break;
             }
             // This runs after the switch, so loops ignore mat.
             if (loop)
             {
                 // петли движения: всегда базовые параметры
-                freq = 650; gval = 170; F = 0.004; trem = 5; mix = 0.5; rate = 0; drive = 6;
+                freq = 650; toneHz = 170; F = 0.004; noiseGain = 5; toneGain = 0.5; wobbleHz = 0; drive = 6;
             }
             const int sr = 48000;
             double w = 2 * Math.PI * freq / sr;
@@ -450,7 +450,7 @@ namespace DualSenseRain
             double cw = Math.Cos(w), a = Math.Sin(w) / 1.414, a0 = 1 + a;
             float b0 = (float)((1 - cw) / 2 / a0), b1 = (float)((1 - cw) / a0), b2 = b0;
             float aa1 = (float)(-2 * cw / a0), aa2 = (float)((1 - a) / a0);
-            float dx = 0, dy = 0, x1 = 0, x2 = 0, y1 = 0, y2 = 0, env = 0, tr = 0;
+            float dx = 0, dy = 0, x1 = 0, x2 = 0, y1 = 0, y2 = 0, env = 0, noise = 0;
             // The seed must be nonzero, because a xorshift state of zero stays zero forever. The
             // fixed seed gives every clip the same noise sequence.
             uint nz = 0x2545F491;
@@ -475,12 +475,12 @@ namespace DualSenseRain
                 env += (ae - env) * (ae > env ? 0.3f : (float)F);
                 nz ^= nz << 13; nz ^= nz >> 17; nz ^= nz << 5;
                 // The low 16 bits are mapped to [-1, 1) and smoothed with a one-pole step of 0.04.
-                tr += (((nz & 0xFFFF) / 32768f - 1) - tr) * 0.04f;
-                // тон gval, при rate > 0 с медленной модуляцией частоты
-                double tf = gval * (rate > 0 ? 1 + 0.25 * Math.Sin(2 * Math.PI * rate * i / sr) : 1);
+                noise += (((nz & 0xFFFF) / 32768f - 1) - noise) * 0.04f;
+                // тон toneHz, при wobbleHz > 0 с медленной модуляцией частоты
+                double tf = toneHz * (wobbleHz > 0 ? 1 + 0.25 * Math.Sin(2 * Math.PI * wobbleHz * i / sr) : 1);
                 ph += 2 * Math.PI * tf / sr;
-                // Snow has gval 0 and mix 0, so its envelope drives noise only, with no tone.
-                float v = y + env * (tr * (float)trem + (float)mix * (float)Math.Sin(ph)) * 1.6f;
+                // Snow has toneHz 0 and toneGain 0, so its envelope drives noise only, with no tone.
+                float v = y + env * (noise * (float)noiseGain + (float)toneGain * (float)Math.Sin(ph)) * 1.6f;
                 o[i] = v;
                 float av = v < 0 ? -v : v;
                 if (av > mx) mx = av;
