@@ -62,7 +62,7 @@ namespace Example
         }
 
         // HIRC objects: a sound (embedded media, PCM plug-in, its parent container after the bus,
-        // then its properties), a container (5 random, 6 sequence, …), an action (0x0403 plays its
+        // then its properties), a container (5 random/sequence, 6 switch, …), an action (0x0403 plays its
         // target), an event.
         public static (byte, byte[]) Sound(uint id, uint media, uint parent = 0)
             => (2, Bytes(id, 0x00010001u, (byte)0, media, 0u, (byte)0, (ushort)0, 0u, parent, (byte)0, (byte)0));

@@ -38,7 +38,8 @@ namespace Example
         public static readonly Dictionary<string, EntityStateMachine> Machines = new Dictionary<string, EntityStateMachine>();
 
         // A survivor body for the local user: health, motor, inventory, team, a model with its
-        // footstep handler, state machines Body and Weapon, and four skills on Weapon.
+        // footstep handler, state machines Body and Weapon, and four skills: utility on Body, the
+        // others on Weapon.
         public static CharacterBody MakeBody(string name)
         {
             if (Body) UnityEngine.Object.Destroy(Body.gameObject);
@@ -99,7 +100,7 @@ namespace Example
         // state MACHINE STATE [duration]: the machine enters a state, by its full name.
         public static void State(string[] a) => Host.Machines[a[0]].SetState(States.New(a[1], a.Length > 2 ? F(a[2]) : 0f));
 
-        // nobody: the run ends and the game returns to its menus.
+        // nobody: the local body is gone, as in the game's menus.
         public static void Nobody(string[] a)
         {
             if (Host.Body) UnityEngine.Object.Destroy(Host.Body.gameObject);

@@ -814,8 +814,8 @@ namespace DualSenseRain
             if (!me) return false;
             if (go == me.gameObject) return true;
             Transform t = go.transform;
-            // Up to 6 ancestors are checked, then the body's model hierarchy, which may sit
-            // outside the body object.
+            // The object and up to 5 of its ancestors are checked, then the body's model
+            // hierarchy, which may sit outside the body object.
             for (int i = 0; i < 6 && t; i++, t = t.parent)
                 if (t.gameObject == me.gameObject) return true;
             Transform model = me.modelLocator ? me.modelLocator.modelTransform : null;

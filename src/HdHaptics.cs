@@ -1031,7 +1031,7 @@ namespace DualSenseRain
                 int o = x * Channels;
                 if (native)
                 {
-                    // On the native path only channel 1 carries the speaker, and keyed clips are
+                    // On the native path only channel 1 carries the speaker, and the clips are
                     // mixed natively.
                     fout[o] = (Speaker.Next() * SpeakerVolume + game * gameVol) * SpeakerGain;
                     fout[o + 1] = 0f;
