@@ -31,6 +31,8 @@ namespace UnityEngine
         public override string ToString() => name;
     }
 
+    public class ScriptableObject : Object { }
+
     // The host's part of the engine: one frame of the player loop.
     public static class Engine
     {

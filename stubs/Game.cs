@@ -255,7 +255,6 @@ namespace RoR2
     }
 
     public class SceneDef : ScriptableObject { public string baseSceneName = ""; public int stageOrder; }
-    public class ScriptableObject : UnityEngine.Object { }
 
     public class Stage : MonoBehaviour
     {

@@ -61,7 +61,7 @@ enum {
 };
 #define GENERIC_READ 0x80000000u
 #define GENERIC_WRITE 0x40000000u
-#define PENDING 0x103   /* OVERLAPPED.Internal while in flight; else 0 or a Win32 error */
+#define STATUS_PENDING 0x103   /* OVERLAPPED.Internal while in flight; else 0 or a Win32 error */
 
 typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } GUID;
 typedef struct { uintptr_t Internal, InternalHigh; uint32_t Offset, OffsetHigh; void *hEvent; } OVERLAPPED;
@@ -290,7 +290,7 @@ EXPORT BOOL ReadFile(intptr_t h, uint8_t *buf, uint32_t len, uint32_t *read, OVE
         return 1;
     }
     p->buf = buf; p->len = len; p->ov = ov;
-    ov->Internal = PENDING;
+    ov->Internal = STATUS_PENDING;
     pthread_cond_broadcast(&read_cv);
     pthread_mutex_unlock(&mu);
     return fail(ERROR_IO_PENDING);
@@ -310,13 +310,13 @@ EXPORT BOOL GetOverlappedResult(intptr_t h, OVERLAPPED *ov, uint32_t *n, BOOL wa
     pthread_mutex_lock(&mu);
     uintptr_t st = ov->Internal;
     pthread_mutex_unlock(&mu);
-    if (st == PENDING && wait) {
+    if (st == STATUS_PENDING && wait) {
         WaitForSingleObject(ov->hEvent, 0xFFFFFFFFu);
         pthread_mutex_lock(&mu);
         st = ov->Internal;
         pthread_mutex_unlock(&mu);
     }
-    if (st == PENDING) return fail(996); /* ERROR_IO_INCOMPLETE */
+    if (st == STATUS_PENDING) return fail(996); /* ERROR_IO_INCOMPLETE */
     *n = (uint32_t)ov->InternalHigh;
     return st == 0 ? 1 : fail((int)st);
 }
