@@ -38,7 +38,7 @@ namespace DualSenseRain
         /// Raises low frequencies when SpeedMul is above 1.01, but never past max(hz, 40). At 1.5x,
         /// 20 Hz gives 30 and 30 Hz gives 40, while 60 Hz stays 60. Zero stays zero.
         /// </summary>
-        private static int Hzs(int hz) => (hz > 0 && SpeedMul > 1.01f) ? Mathf.Min(Mathf.Max(hz, 40), Mathf.RoundToInt(hz * SpeedMul)) : hz;
+        private static int SpeedHz(int hz) => (hz > 0 && SpeedMul > 1.01f) ? Mathf.Min(Mathf.Max(hz, 40), Mathf.RoundToInt(hz * SpeedMul)) : hz;
         public static TFx Charge(int start, float time, int hz = 32)
         {
             return new TFx { Kind = TKind.ChargeBuzz, Start = start, Ramp = time, C = hz };
@@ -75,30 +75,30 @@ namespace DualSenseRain
                 case TKind.Resistance:
                     // Strength is capped at 3 before scaling, so a scale above 1 can still lift it
                     // toward 8.
-                    return TriggerEffects.Resistance(Start, S(Mathf.Min(A, 3), scale));
+                    return TriggerEffects.Resistance(Start, ScaledStrength(Mathf.Min(A, 3), scale));
                 case TKind.Weapon:
-                    return TriggerEffects.Weapon(Start, B, S(A, scale));
+                    return TriggerEffects.Weapon(Start, B, ScaledStrength(A, scale));
                 case TKind.Bow:
-                    return TriggerEffects.Bow(Start, B, S(A, scale), C);
+                    return TriggerEffects.Bow(Start, B, ScaledStrength(A, scale), C);
                 case TKind.ChargeBuzz:
                     // Once charged, this switches to a full-strength buzz at 14 Hz when C is at
                     // least 25, otherwise at 10 Hz. Before that, strength steps through 2, 3, 4
-                    // and 5 by quarter, so m = 0.6 gives 4. This kind does not go through Hzs.
+                    // and 5 by quarter, so m = 0.6 gives 4. This kind does not go through SpeedHz.
                     if (m >= 1f) return TriggerEffects.Vibration(0, 8, C >= 25 ? 14 : 10);
                     int stage = Mathf.FloorToInt(m * 4f);
-                    return TriggerEffects.Vibration(Start, S(2 + stage, scale), C > 0 ? C : 32);
+                    return TriggerEffects.Vibration(Start, ScaledStrength(2 + stage, scale), C > 0 ? C : 32);
                 case TKind.Zones:
                     if (Z == null) return TriggerEffects.Off();
-                    var zz = new int[10];
+                    var zones = new int[10];
                     // Copies at most ten zones; a shorter array leaves the remaining zones at 0.
-                    for (int i = 0; i < 10 && i < Z.Length; i++) zz[i] = S(Z[i], scale);
-                    return TriggerEffects.Zones(zz);
+                    for (int i = 0; i < 10 && i < Z.Length; i++) zones[i] = ScaledStrength(Z[i], scale);
+                    return TriggerEffects.Zones(zones);
                 case TKind.PulseTrain:
                     // 50%-duty click train: play briefly, go slack for the rest.
                     bool on = (age * Hz * Mathf.Min(SpeedMul, 1.75f)) % 1f < 0.5f;
-                    return on ? TriggerEffects.Resistance(0, S(A, scale)) : TriggerEffects.Resistance(0, 1);
+                    return on ? TriggerEffects.Resistance(0, ScaledStrength(A, scale)) : TriggerEffects.Resistance(0, 1);
                 case TKind.Vibration:
-                    return TriggerEffects.Vibration(Start, S(A, scale), Hzs(C));
+                    return TriggerEffects.Vibration(Start, ScaledStrength(A, scale), SpeedHz(C));
                 case TKind.RampResistance:
                     {
                         // With a ramp, finishing turns into a buzz; with Ramp 0 it holds rmax
@@ -106,21 +106,21 @@ namespace DualSenseRain
                         // to 2.
                         if (Ramp > 0f && m >= 1f) return TriggerEffects.Vibration(0, 8, 16);
                         int rmax = Mathf.Min(B, 5);
-                        return TriggerEffects.Resistance(Start, S(Mathf.RoundToInt(Mathf.Lerp(Mathf.Min(A, rmax), rmax, m)), scale));
+                        return TriggerEffects.Resistance(Start, ScaledStrength(Mathf.RoundToInt(Mathf.Lerp(Mathf.Min(A, rmax), rmax, m)), scale));
                     }
                 case TKind.RampVibration:
                     {
                         // Frequency does not slide: it stays at A until the ramp ends, then jumps
                         // to B.
                         float sm = m >= 1f ? 1f : 0f;
-                        return TriggerEffects.Vibration(Start, S(C, scale), Hzs(Mathf.RoundToInt(Mathf.Lerp(A, B, sm))));
+                        return TriggerEffects.Vibration(Start, ScaledStrength(C, scale), SpeedHz(Mathf.RoundToInt(Mathf.Lerp(A, B, sm))));
                     }
                 default:
                     return TriggerEffects.Off();
             }
         }
 
-        private static int S(int v, float scale)
+        private static int ScaledStrength(int v, float scale)
         {
             // Zero or negative stays off. Any positive value is scaled and clamped to 1..8, so
             // scaling never turns an effect off: 3 at scale 0.2 gives 1.
