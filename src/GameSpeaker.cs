@@ -516,7 +516,7 @@ namespace DualSenseRain
                     AkSoundEngine.SetOutputVolume(outputId, outputVolume = v);
                     CaptureGain = 1f / v;
                 }
-                routeLog.Add(genuine ? "копия на колонках ПК выключена" : "копия на колонках ПК " + Mathf.Clamp(PcCopyVolume, 0.003f, 1f).ToString("0.###"));
+                routeLog.Add(genuine ? "копия на колонках ПК выключена" : "копия на колонках ПК " + outputVolume.ToString("0.###"));
                 routeLog.Add("каналов " + captureChannels + ", " + captureRate + " Гц");
                 Accept(now);
                 return;
